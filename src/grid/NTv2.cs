@@ -1,0 +1,522 @@
+namespace dortavel.geodesy.grid
+{
+    using System;
+    using System.IO;
+    using System.Text;
+
+    /// <summary>
+    /// Reader for an NTv2 binary correction grid. Positions are handled internally in arc seconds,
+    /// with longitude positive to the west, which is why the bounds and node order run from e_long
+    /// to w_long.
+    /// </summary>
+    public class NTv2
+    {
+        private int num_orec;
+        private int num_srec;
+        private int num_file;
+        private string gs_type;
+        private string version;
+        private string system_f;
+        private string system_t;
+        private double major_f;
+        private double minor_f;
+        private double major_t;
+        private double minor_t;
+        private string gridfile = null;
+        private bool m_FileAlreadyRead = false;
+        private SubGrid[] sub_grids = null;
+
+        public NTv2(string gridfile)
+        {
+            this.gridfile = gridfile;
+        }
+
+        /// <summary>
+        /// Returns 0 on success, -1 if the file is missing, and otherwise a positive count of
+        /// header records that were read before the first mismatch or exception. A caller can use
+        /// that count to locate where parsing stopped.
+        /// </summary>
+        public int ReadData()
+        {
+            if (File.Exists(this.gridfile))
+            {
+                int num = 1;
+                FileStream input = null;
+                BinaryReader reader = null;
+                try
+                {
+                    input = new FileStream(this.gridfile, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    reader = new BinaryReader(input);
+                    // Each header record is an 8-character label followed by 8 bytes. Integer
+                    // values fill only the first 4 of those bytes, so a second ReadInt32 skips the
+                    // padding.
+                    if (new string(reader.ReadChars(8)) == "NUM_OREC")
+                    {
+                        this.num_orec = reader.ReadInt32();
+                        reader.ReadInt32();
+                        num++;
+                        if (new string(reader.ReadChars(8)) != "NUM_SREC")
+                        {
+                            return num;
+                        }
+                        this.num_srec = reader.ReadInt32();
+                        reader.ReadInt32();
+                        num++;
+                        if (new string(reader.ReadChars(8)) != "NUM_FILE")
+                        {
+                            return num;
+                        }
+                        this.num_file = reader.ReadInt32();
+                        reader.ReadInt32();
+                        this.sub_grids = new SubGrid[this.num_file];
+                        num++;
+                        if (new string(reader.ReadChars(8)) != "GS_TYPE ")
+                        {
+                            return num;
+                        }
+                        this.gs_type = new string(reader.ReadChars(8));
+                        // Only grids whose shifts are given in seconds are accepted. The
+                        // arc-second conversions in ComputeTransformation depend on this.
+                        if (this.gs_type != "SECONDS ")
+                        {
+                            return num;
+                        }
+                        num++;
+                        if (new string(reader.ReadChars(8)) != "VERSION ")
+                        {
+                            return num;
+                        }
+                        this.version = new string(reader.ReadChars(8));
+                        num++;
+                        if (new string(reader.ReadChars(8)) != "SYSTEM_F")
+                        {
+                            return num;
+                        }
+                        this.system_f = new string(reader.ReadChars(8));
+                        num++;
+                        if (new string(reader.ReadChars(8)) != "SYSTEM_T")
+                        {
+                            return num;
+                        }
+                        this.system_t = new string(reader.ReadChars(8));
+                        num++;
+                        if (new string(reader.ReadChars(8)) != "MAJOR_F ")
+                        {
+                            return num;
+                        }
+                        this.major_f = reader.ReadDouble();
+                        num++;
+                        if (new string(reader.ReadChars(8)) != "MINOR_F ")
+                        {
+                            return num;
+                        }
+                        this.minor_f = reader.ReadDouble();
+                        num++;
+                        if (new string(reader.ReadChars(8)) != "MAJOR_T ")
+                        {
+                            return num;
+                        }
+                        this.major_t = reader.ReadDouble();
+                        num++;
+                        if (new string(reader.ReadChars(8)) != "MINOR_T ")
+                        {
+                            return num;
+                        }
+                        this.minor_t = reader.ReadDouble();
+                        num++;
+                        // This replaces the array allocated after NUM_FILE, and its length is the
+                        // same.
+                        this.sub_grids = new SubGrid[this.num_file];
+                        for (int i = 0; i < this.num_file; i++)
+                        {
+                            if (new string(reader.ReadChars(8)) != "SUB_NAME")
+                            {
+                                return num;
+                            }
+                            string sub_name = new string(reader.ReadChars(8));
+                            num++;
+                            if (new string(reader.ReadChars(8)) != "PARENT  ")
+                            {
+                                return num;
+                            }
+                            string parent = new string(reader.ReadChars(8));
+                            num++;
+                            if (new string(reader.ReadChars(8)) != "CREATED ")
+                            {
+                                return num;
+                            }
+                            string created = new string(reader.ReadChars(8));
+                            num++;
+                            if (new string(reader.ReadChars(8)) != "UPDATED ")
+                            {
+                                return num;
+                            }
+                            string updated = new string(reader.ReadChars(8));
+                            num++;
+                            if (new string(reader.ReadChars(8)) != "S_LAT   ")
+                            {
+                                return num;
+                            }
+                            double s_lat = reader.ReadDouble();
+                            num++;
+                            if (new string(reader.ReadChars(8)) != "N_LAT   ")
+                            {
+                                return num;
+                            }
+                            double n_lat = reader.ReadDouble();
+                            num++;
+                            if (new string(reader.ReadChars(8)) != "E_LONG  ")
+                            {
+                                return num;
+                            }
+                            double e_long = reader.ReadDouble();
+                            num++;
+                            if (new string(reader.ReadChars(8)) != "W_LONG  ")
+                            {
+                                return num;
+                            }
+                            double w_long = reader.ReadDouble();
+                            num++;
+                            if (new string(reader.ReadChars(8)) != "LAT_INC ")
+                            {
+                                return num;
+                            }
+                            double lat_inc = reader.ReadDouble();
+                            num++;
+                            if (new string(reader.ReadChars(8)) != "LONG_INC")
+                            {
+                                return num;
+                            }
+                            double long_inc = reader.ReadDouble();
+                            num++;
+                            if (new string(reader.ReadChars(8)) != "GS_COUNT")
+                            {
+                                return num;
+                            }
+                            int count = reader.ReadInt32();
+                            reader.ReadInt32();
+                            num++;
+                            // Each node holds four floats in this order: latitude shift, longitude
+                            // shift, latitude accuracy and longitude accuracy. Nodes are stored
+                            // row by row from s_lat upward, and within each row from e_long toward
+                            // w_long.
+                            NodeValues[] valuesArray = new NodeValues[count];
+                            double lat_shift_val = 0.0;
+                            double long_shift_val = 0.0;
+                            double lat_shift_acc = 0.0;
+                            double long_shift_acc = 0.0;
+                            for (int j = 0; j < count; j++)
+                            {
+                                lat_shift_val = reader.ReadSingle();
+                                long_shift_val = reader.ReadSingle();
+                                lat_shift_acc = reader.ReadSingle();
+                                long_shift_acc = reader.ReadSingle();
+                                valuesArray[j] = new NodeValues(lat_shift_val, long_shift_val, lat_shift_acc, long_shift_acc);
+                            }
+                            // GS_COUNT is stored as a double here. Callers that loop over it, such
+                            // as ToXYZ, compare an int against this double.
+                            this.sub_grids[i] = new SubGrid(sub_name, parent, created, updated, s_lat, n_lat, e_long, w_long, lat_inc, long_inc, (double) count, valuesArray);
+                        }
+                        if (new string(reader.ReadChars(8)) != "END     ")
+                        {
+                            return num;
+                        }
+                        // The END record carries 8 bytes of padding, which are read and discarded.
+                        reader.ReadDouble();
+                        num++;
+                        reader.Close();
+                        input.Close();
+                        return 0;
+                    }
+                    return num;
+                }
+                catch (Exception)
+                {
+                    if (reader != null)
+                    {
+                        reader.Close();
+                    }
+                    if (input != null)
+                    {
+                        input.Close();
+                    }
+                    return num;
+                }
+            }
+            return -1;
+        }
+
+        public string GetSystemF()
+        {
+            return this.system_f;
+        }
+
+        public string GetSystemT()
+        {
+            return this.system_t;
+        }
+
+        public string GetVersion()
+        {
+            return this.version;
+        }
+
+        public double GetMajorF()
+        {
+            return this.major_f;
+        }
+
+        public double GetMinorF()
+        {
+            return this.minor_f;
+        }
+
+        public double GetMajorT()
+        {
+            return this.major_t;
+        }
+
+        public double GetMinorT()
+        {
+            return this.minor_t;
+        }
+
+        /// <summary>
+        /// Writes every node of one subgrid as a line of text. The file is read on first use. If
+        /// that read fails, the method returns without creating the output file.
+        /// </summary>
+        public void ToXYZ(int subGridId, string filename)
+        {
+            if (!this.m_FileAlreadyRead)
+            {
+                if (this.ReadData() != 0)
+                {
+                    return;
+                }
+                this.m_FileAlreadyRead = true;
+            }
+            FileStream fs = new FileStream(filename, FileMode.Create);
+            StreamWriter writer = new StreamWriter(fs, Encoding.Unicode);
+            try
+            {
+                double e_long = this.sub_grids[subGridId].e_long;
+                double s_lat = this.sub_grids[subGridId].s_lat;
+                double num3 = 0.0;
+                double num4 = 0.0;
+                // Number of nodes per row. For example, a grid with e_long 0, w_long 100 and
+                // long_inc 10 gives 1 + 100/10 = 11 columns.
+                int num5 = Convert.ToInt32((double) (1.0 + ((this.sub_grids[subGridId].w_long - this.sub_grids[subGridId].e_long) / this.sub_grids[subGridId].long_inc)));
+                int num6 = Convert.ToInt32((double) (1.0 + ((this.sub_grids[subGridId].n_lat - this.sub_grids[subGridId].s_lat) / this.sub_grids[subGridId].lat_inc)));
+                int num7 = 1;
+                int num8 = 1;
+                writer.WriteLine("ID Lon Lat Lon1 Lat1 Lon2 Lat2 Lon3 Lat3 Line Col");
+                for (int i = 0; i < this.sub_grids[subGridId].gs_count; i++)
+                {
+                    NodeValues values = this.sub_grids[subGridId].GetNode(i);
+                    // Shifted node position in arc seconds. Longitude is negated on output so that
+                    // east is reported as positive.
+                    num3 = e_long + values.GetLonShift();
+                    num4 = s_lat + values.GetLatShift();
+                    writer.WriteLine(string.Concat(new object[] { 
+                        i, " ", (-e_long / 3600.0).ToString("0.000000"), " ", (s_lat / 3600.0).ToString("0.000000"), " ", (-num3 / 3600.0).ToString("0.000000"), " ", (num4 / 3600.0).ToString("0.000000"), " ", 
+                        (-e_long).ToString("0.000000"), " ", s_lat.ToString("0.000000"), " ", (-num3).ToString("0.000000"), " ", num4.ToString("0.000000"), " ", num8, 
+                        " ", num7
+                     }));
+                    // When the last column of a row is reached, the next node starts a new row one
+                    // lat_inc further north.
+                    if (num7 == num5)
+                    {
+                        num8++;
+                        num7 = 1;
+                        e_long = this.sub_grids[subGridId].e_long;
+                        s_lat += this.sub_grids[subGridId].lat_inc;
+                    }
+                    else
+                    {
+                        e_long += this.sub_grids[subGridId].long_inc;
+                        num7++;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            writer.Close();
+            fs.Close();
+        }
+
+        /// <summary>
+        /// Returns the index of a subgrid that contains the point, or -1 if none does. A later
+        /// matching subgrid overrides an earlier one. The loop exits early once it has passed the
+        /// last match.
+        /// </summary>
+        private int CheckBorder(double longitude, double latitude)
+        {
+            int num = -1;
+            for (int i = 0; i < this.num_file; i++)
+            {
+                if ((((this.sub_grids[i].e_long <= longitude) && (this.sub_grids[i].w_long >= longitude)) && (this.sub_grids[i].s_lat <= latitude)) && (this.sub_grids[i].n_lat >= latitude))
+                {
+                    num = i;
+                    continue;
+                }
+                if (num > i)
+                {
+                    return num;
+                }
+            }
+            return num;
+        }
+
+        /// <summary>
+        /// Computes the column and line of the lower-left node of the grid cell that contains the
+        /// point. Both are counted from e_long and s_lat.
+        /// </summary>
+        private void GridPos(double lon, double lat, int subGrid, ref int grid_col, ref int grid_line)
+        {
+            grid_col = Convert.ToInt32(Math.Floor(Math.Abs(((this.sub_grids[subGrid].e_long - lon) / this.sub_grids[subGrid].long_inc))));
+            grid_line = Convert.ToInt32(Math.Floor(((lat - this.sub_grids[subGrid].s_lat) / this.sub_grids[subGrid].lat_inc)));
+        }
+
+        /// <summary>
+        /// flag 1 subtracts the interpolated shift and flag 0 adds it; the sign of flag - 0.5
+        /// selects which. Inputs and outputs are in radians with longitude positive to the east.
+        /// Returns 0 on success, -2 if the point lies outside every subgrid, or the ReadData code
+        /// if loading fails.
+        /// </summary>
+        public int ComputeTransformation(ref double longitude, ref double latitude, int flag)
+        {
+            int grid_col = 0;
+            int grid_line = 0;
+            int num3 = 0;
+            double lon_corr = 0.0;
+            double lat_corr = 0.0;
+            if (!this.m_FileAlreadyRead)
+            {
+                num3 = this.ReadData();
+                if (num3 != 0)
+                {
+                    return num3;
+                }
+                this.m_FileAlreadyRead = true;
+            }
+            // Converts radians to arc seconds, using 180*3600/pi = 206264.806. Longitude is
+            // negated to match the grid's west-positive convention.
+            longitude *= -206264.80624709635;
+            latitude *= 206264.80624709635;
+            int id = this.CheckBorder(longitude, latitude);
+            if (id > -1)
+            {
+                this.GridPos(longitude, latitude, id, ref grid_col, ref grid_line);
+                this.BiLinear(id, grid_col, grid_line, longitude, latitude, ref lon_corr, ref lat_corr);
+                longitude -= Math.Sign((double) (((double) flag) - 0.5)) * lon_corr;
+                latitude -= Math.Sign((double) (((double) flag) - 0.5)) * lat_corr;
+                // Converts back to radians, using 1/206264.806, and restores east-positive
+                // longitude.
+                longitude *= -4.84813681109536E-06;
+                latitude *= 4.84813681109536E-06;
+                return 0;
+            }
+            return -2;
+        }
+
+        /// <summary>
+        /// Bilinear interpolation over the four corner nodes of the cell. num6 is the fractional
+        /// position in latitude and num7 the fractional position in longitude, both between 0 and 1
+        /// inside the cell. For example, a point at the middle of a cell yields the average of the
+        /// four shifts.
+        /// </summary>
+        private void BiLinear(int subGridId, int grid_col, int grid_line, double lon_p, double lat_p, ref double lon_corr, ref double lat_corr)
+        {
+            // A point lying exactly on the north or west border yields grid_line+1 or grid_col+1
+            // beyond the last row or column. That index can land outside node_values.
+            NodeValues values = this.sub_grids[subGridId].GetNode(grid_col + 1, grid_line + 1);
+            NodeValues values2 = this.sub_grids[subGridId].GetNode(grid_col, grid_line + 1);
+            NodeValues values3 = this.sub_grids[subGridId].GetNode(grid_col + 1, grid_line);
+            NodeValues values4 = this.sub_grids[subGridId].GetNode(grid_col, grid_line);
+            double num = this.sub_grids[subGridId].s_lat + (grid_line * this.sub_grids[subGridId].lat_inc);
+            double num2 = num + this.sub_grids[subGridId].lat_inc;
+            double num3 = this.sub_grids[subGridId].e_long + (grid_col * this.sub_grids[subGridId].long_inc);
+            double num4 = num3 + this.sub_grids[subGridId].long_inc;
+            double num5 = num4;
+            double num6 = (lat_p - num) / (num2 - num);
+            double num7 = (lon_p - num3) / (num5 - num3);
+            lon_corr = values4.GetLonShift() + (((values2.GetLonShift() - values4.GetLonShift()) * num6) + ((values3.GetLonShift() - values4.GetLonShift()) * num7)) + (((((values4.GetLonShift() - values2.GetLonShift()) + values.GetLonShift()) - values3.GetLonShift()) * num6) * num7);
+            lat_corr = values4.GetLatShift() + (((values2.GetLatShift() - values4.GetLatShift()) * num6) + ((values3.GetLatShift() - values4.GetLatShift()) * num7)) + (((((values4.GetLatShift() - values2.GetLatShift()) + values.GetLatShift()) - values3.GetLatShift()) * num6) * num7);
+        }
+
+        private class NodeValues
+        {
+            private double lat_shift_val;
+            private double lat_shift_acc;
+            private double long_shift_acc;
+            private double long_shift_val;
+
+            public NodeValues(double lat_shift_val, double long_shift_val, double lat_shift_acc, double long_shift_acc)
+            {
+                this.lat_shift_val = lat_shift_val;
+                this.long_shift_val = long_shift_val;
+                this.lat_shift_acc = lat_shift_acc;
+                this.long_shift_acc = long_shift_acc;
+            }
+
+            public double GetLatShift()
+            {
+                return this.lat_shift_val;
+            }
+
+            public double GetLonShift()
+            {
+                return this.long_shift_val;
+            }
+        }
+
+        private class SubGrid
+        {
+            private string sub_name;
+            private string parent;
+            private string created;
+            private string updated;
+            public double s_lat;
+            public double n_lat;
+            public double e_long;
+            public double w_long;
+            public double lat_inc;
+            public double long_inc;
+            public int l_count;
+            public int c_count;
+            public double gs_count;
+            private NTv2.NodeValues[] node_values = null;
+
+            public SubGrid(string sub_name, string parent, string created, string updated, double s_lat, double n_lat, double e_long, double w_long, double lat_inc, double long_inc, double gs_count, NTv2.NodeValues[] node_values)
+            {
+                this.sub_name = sub_name;
+                this.parent = parent;
+                this.created = created;
+                this.updated = updated;
+                this.s_lat = s_lat;
+                this.n_lat = n_lat;
+                this.e_long = e_long;
+                this.w_long = w_long;
+                this.lat_inc = lat_inc;
+                this.long_inc = long_inc;
+                // l_count and c_count are derived from the bounds rather than from GS_COUNT.
+                // GetNode(col, line) relies on c_count to compute the row stride.
+                this.l_count = Convert.ToInt32((double) (1.0 + ((n_lat - s_lat) / lat_inc)));
+                this.c_count = Convert.ToInt32((double) (1.0 + ((w_long - e_long) / long_inc)));
+                this.gs_count = gs_count;
+                this.node_values = node_values;
+            }
+
+            public NTv2.NodeValues GetNode(int grid_col, int grid_line)
+            {
+                return this.node_values[grid_col + (grid_line * this.c_count)];
+            }
+
+            public NTv2.NodeValues GetNode(int cellId)
+            {
+                return this.node_values[cellId];
+            }
+        }
+    }
+}

@@ -1,0 +1,191 @@
+namespace dortavel.geodesy.reframe
+{
+    using dortavel.geodesy.chgeo.v04r;
+    using dortavel.geodesy.fineltra;
+    using dortavel.geodesy.gpsref;
+    using dortavel.geodesy.htrans;
+    using System;
+    using System.Runtime.InteropServices;
+
+    [Guid("ADB148DA-A745-4a72-8FC1-DF367424A38F"), ClassInterface(ClassInterfaceType.None)]
+    public class reframeLib : IReframe
+    {
+        public static string datasetsDir = null;
+
+        // Methods
+        [ComVisible(true)]
+        public int ComputeGpsref(ref double east_x_lon, ref double north_y_lat, ref double height_z, int flag)
+        {
+            int num = 0;
+            switch (flag)
+            {
+                case 0:
+                    num = 1;
+                    break;
+
+                case 1:
+                    num = 4;
+                    break;
+
+                case 2:
+                    num = -1;
+                    break;
+
+                case 3:
+                    num = -4;
+                    break;
+
+                default:
+                    return -2;
+            }
+            // The public flag values 0 to 3 are mapped onto the internal direction codes. Any
+            // internal result other than 0 is reported as -1.
+            return (CGPSref.ComputeGPSref(ref east_x_lon, ref north_y_lat, ref height_z, num) == 0) ? 1 : -1;
+        }
+
+        /// <summary>
+        /// plaFrameIn and plaFrameOut take the values 0 or 1, and altFrameIn and altFrameOut take
+        /// 0, 1 or 2. Returns -4 or -5 for an invalid planimetric or altimetric frame, -6 if
+        /// nothing differs, and otherwise a code from the called steps.
+        /// </summary>
+        [ComVisible(true)]
+        public int ComputeReframe(ref double east, ref double north, ref double height, int plaFrameIn, int plaFrameOut, int altFrameIn, int altFrameOut)
+        {
+            CFineltra fineltra = new CFineltra();
+            bool flag = plaFrameIn != plaFrameOut;
+            bool flag2 = altFrameIn != altFrameOut;
+            if (((plaFrameIn < 0) || (plaFrameIn > 1)) || ((plaFrameOut < 0) || (plaFrameOut > 1)))
+            {
+                return -4;
+            }
+            if (((altFrameIn < 0) || (altFrameIn > 2)) || ((altFrameOut < 0) || (altFrameOut > 2)))
+            {
+                return -5;
+            }
+            int num = 0;
+            if (flag && flag2)
+            {
+                // The altimetric step needs coordinates in the planimetric frame 0. When the input
+                // is in frame 1, the position is converted first. Otherwise heights are
+                // transformed before the position changes.
+                if (plaFrameIn == 1)
+                {
+                    int num2 = fineltra.computeFineltra(ref east, ref north, plaFrameIn);
+                    if (num2 >= -1)
+                    {
+                        num = reframeLib.TransformAltimetry(ref height, east, north, altFrameIn, altFrameOut);
+                    }
+                    // A non-1 status from the planimetric step takes precedence when the height
+                    // step succeeded.
+                    if ((num == 1) && (num2 != 1))
+                    {
+                        num = num2;
+                    }
+                    return num;
+                }
+                num = reframeLib.TransformAltimetry(ref height, east, north, altFrameIn, altFrameOut);
+                if (num != 1)
+                {
+                    return num;
+                }
+                return fineltra.computeFineltra(ref east, ref north, plaFrameIn);
+            }
+            if (flag)
+            {
+                return fineltra.computeFineltra(ref east, ref north, plaFrameIn);
+            }
+            if (flag2)
+            {
+                // When only the height changes, a converted copy of the position is used for the
+                // height lookup, and the caller's east and north are left untouched. That copy is
+                // only converted when altFrameIn is greater than 0.
+                double num3 = east;
+                double num4 = north;
+                if (altFrameIn > 0)
+                {
+                    fineltra.computeFineltra(ref num3, ref num4, plaFrameIn);
+                }
+                return reframeLib.TransformAltimetry(ref height, num3, num4, altFrameIn, altFrameOut);
+            }
+            return -6;
+        }
+
+        [ComVisible(true)]
+        public void SetDatasetsDir(string datasetsDirectory)
+        {
+            // An empty string is treated the same as null.
+            if (datasetsDirectory == "")
+            {
+                datasetsDirectory = null;
+            }
+            datasetsDir = datasetsDirectory;
+        }
+
+        /// <summary>
+        /// Frame 0 and frame 2 are connected by way of frame 1. An error of -2 from the height step
+        /// is reported as -11, and from the geoid step as -12. A -1 from either is reported as -2.
+        /// </summary>
+        private static int TransformAltimetry(ref double height, double east, double north, int altFrameIn, int altFrameOut)
+        {
+            CHtrans htrans4 = new CHtrans();
+            CGeoid geoid = new CGeoid();
+            int altrans = 0;
+            if (altFrameIn == 0)
+            {
+                altrans = htrans4.computeHtrans(ref height, east, north, 0);
+                if (altrans == -2)
+                {
+                    altrans = -11;
+                }
+                if ((altFrameOut == 2) && (altrans == 1))
+                {
+                    altrans = geoid.computeGeoid(ref height, east, north, 0);
+                    if (altrans == -2)
+                    {
+                        altrans = -12;
+                    }
+                }
+            }
+            else if (altFrameIn == 1)
+            {
+                if (altFrameOut == 0)
+                {
+                    altrans = htrans4.computeHtrans(ref height, east, north, 1);
+                    if (altrans == -2)
+                    {
+                        altrans = -11;
+                    }
+                }
+                else
+                {
+                    altrans = geoid.computeGeoid(ref height, east, north, 0);
+                    if (altrans == -2)
+                    {
+                        altrans = -12;
+                    }
+                }
+            }
+            else
+            {
+                altrans = geoid.computeGeoid(ref height, east, north, 1);
+                if (altrans == -2)
+                {
+                    altrans = -12;
+                }
+                if ((altFrameOut == 0) && (altrans == 1))
+                {
+                    altrans = htrans4.computeHtrans(ref height, east, north, 1);
+                    if (altrans == -2)
+                    {
+                        altrans = -11;
+                    }
+                }
+            }
+            if (altrans == -1)
+            {
+                altrans = -2;
+            }
+            return altrans;
+        }
+    }
+}
