@@ -199,10 +199,8 @@ namespace dortavel.geodesy
                         lastUpdCheckElement.InnerText = lastUpdCheck;
                         generalElement.AppendChild(lastUpdCheckElement);
                         XmlAttribute idAttribute = this.xmlDoc.CreateAttribute("id");
-                        // The id is written as given. GetApplicationNode, however, compares
-                        // against the lower-case name, so a file name containing capitals never
-                        // matches after conversion.
-                        idAttribute.InnerText = softwareName;
+                        // Written in lower case, as GetApplicationNode compares it.
+                        idAttribute.InnerText = softwareName.ToLower();
                         softwareElement.Attributes.Append(idAttribute);
                         softwareElement.AppendChild(generalElement);
                         geodesyElement.AppendChild(softwareElement);
@@ -379,9 +377,8 @@ namespace dortavel.geodesy
                 {
                     foreach (XmlNode node in list)
                     {
-                        // If a node has attributes but not attrName, the lookup throws, and the
-                        // whole search returns null.
-                        if ((node.Attributes.Count > 0) && (node.Attributes[attrName].InnerText == attrValue))
+                        // A node without attrName is not a match.
+                        if ((node.Attributes.Count > 0) && (node.Attributes[attrName] != null) && (node.Attributes[attrName].InnerText == attrValue))
                         {
                             return node;
                         }

@@ -279,27 +279,29 @@ namespace dortavel.geodesy.gpsref
 
 		/// <summary>
 		/// Packed angles: "EL" reads dd.mmss, "EM" reads dd.mmmm (decimal minutes). Any other
-		/// format gives dec = 0. Floor on a negative value puts the sign on all parts wrongly, so
-		/// pass positive angles.
+		/// format gives dec = 0. The sign is taken off first and put back on the result.
 		/// </summary>
 		public static void SexToDecAngle(double dms, string format, ref double dec)
 		{
 			double deg = 0;
 			double min = 0;
 			double sec = 0;
+			int tmpSgn = System.Math.Sign(dms);
+			dms = System.Math.Abs(dms);
 
 			if ((format == "EL")) {
 				deg = System.Math.Floor(dms);
-				// Example "EL": 46.3036 gives deg 46, min 30, sec ≈ 36, so dec ≈ 46.51. The float
-				// residue can make min one less with sec near 100.
-				min = System.Math.Floor((dms - deg) * 100);
+				// Example "EL": 46.3036 gives deg 46, min 30, sec ≈ 36, so dec ≈ 46.51. The minutes
+				// are rounded before Floor so that a float residue (46.30 - 46 = 0.2999…) does not
+				// drop them by one.
+				min = System.Math.Floor(System.Math.Round((dms - deg) * 100, 6));
 				sec = ((dms - deg) * 100 - min) * 100;
 			} else if ((format == "EM")) {
 				deg = System.Math.Floor(dms);
 				min = (dms - deg) * 100;
 				sec = 0;
 			}
-			dec = deg + min / 60 + sec / 3600;
+			dec = tmpSgn * (deg + min / 60 + sec / 3600);
 		}
 
 		public static void DecToSexAngle(double dec, ref double deg, ref double min, ref double sec)
@@ -331,18 +333,17 @@ namespace dortavel.geodesy.gpsref
 
 			tmpSgn = System.Math.Sign(dec);
 			dec = System.Math.Abs(dec);
-			// Inverse of the packed form: 46.51 with "EL" gives 46.3036. The sign applies to
-			// degrees only, so for negative input the minute and second fraction is added, not
-			// subtracted.
+			// Inverse of the packed form: 46.51 with "EL" gives 46.3036. The sign applies to the
+			// whole packed value, and the minutes are rounded before Floor as in SexToDecAngle.
 			if ((format == "EL")) {
 				deg = (int)System.Math.Floor(dec);
-				min = (int)System.Math.Floor((dec - deg) * 60);
+				min = (int)System.Math.Floor(System.Math.Round((dec - deg) * 60, 6));
 				sec = ((dec - deg) * 60 - min) * 60;
-				dms = tmpSgn * deg + (double)min / 100.0 + (double)sec / 10000.0;
+				dms = tmpSgn * (deg + (double)min / 100.0 + (double)sec / 10000.0);
 			} else if ((format == "EM")) {
 				deg = (int)System.Math.Floor(dec);
 				double min_DblPrec = (dec - deg) * 60;
-				dms = tmpSgn * deg + min_DblPrec / 100.0;
+				dms = tmpSgn * (deg + min_DblPrec / 100.0);
 			}
 		}
 

@@ -1,6 +1,6 @@
 using System;
 
-namespace dortavel.geodesy.gpsref {
+namespace dortavel.geodesy.gpsref.global_transformation {
     /// <summary>
     /// Static helpers for the datum shift, ellipsoid conversions and the Swiss projection. The
     /// projection constants sit in static fields shared by all callers.
