@@ -55,8 +55,8 @@ namespace dortavel.geodesy.gpsref
 					case 2:
 					case 3:
 					case 4:
-						// For latitude/longitude input, east carries latitude and north carries
-						// longitude, the reverse of the grid order.
+						// For longitude/latitude input, east carries longitude and north carries
+						// latitude; fi and @long are named the other way round.
 						fi = DegToRadAngle(east);
 						@long = DegToRadAngle(north);
 						hellp = height;
@@ -176,7 +176,7 @@ namespace dortavel.geodesy.gpsref
 						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "grs80", ref @long, ref fi, ref hellp);
 						fi = RadToDegAngle(fi);
 						@long = RadToDegAngle(@long);
-						// Output repeats the inbound order: latitude in east, longitude in north.
+						// Output repeats the inbound order: longitude in east, latitude in north.
 						east = fi;
 						north = @long;
 						height = hellp;
