@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using dortavel.geodesy.fineltra;
 using dortavel.geodesy.reframe;
@@ -160,8 +161,32 @@ namespace dortavel.geodesy.tests
 			Assert.Equal(-1, CFineltraExt.LoadDataset(dir + "none.txt", ref summary));
 			TestFiles.WriteMesh(dir + "overlap.txt", Header, 0, 0);
 			Assert.Equal(-3, CFineltraExt.LoadDataset(dir + "overlap.txt", ref summary));
+			double e = 505000, n = 105000;
+			Assert.Equal(1, CFineltraExt.ComputeFineltra(ref e, ref n));
+			Assert.Equal(2505000, e, 1e-6);
 			TestFiles.WriteMesh(dir + "bad.txt", "TRIANGLES", 2000000, 1000000);
 			Assert.Equal(-2, CFineltraExt.LoadDataset(dir + "bad.txt", ref summary));
+		}
+
+		[Fact]
+		public void BothConvertersReadCoordinatesWhateverTheCulture()
+		{
+			string dir = TestFiles.NewTempDir();
+			TestFiles.WriteMesh(dir + "mesh.txt", Header, 2000000.5, 1000000.25);
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				Assert.Equal(0, CFineltra.convertAsciiToBinaryBin(dir + "mesh.txt", dir + "other.bin"));
+				object[] summary = null;
+				Assert.Equal(0, CFineltraExt.LoadDataset(dir + "mesh.txt", ref summary));
+				Assert.Equal(500000.0, summary[0]);
+				Assert.Equal(File.ReadAllBytes(dir + "mesh.bin"), File.ReadAllBytes(dir + "other.bin"));
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]

@@ -74,6 +74,7 @@ namespace dortavel.geodesy.tests
 			Assert.Equal(46.25 * 3600 * Arcsec, lat, 0.01 * Arcsec);
 			lon = 9 * 3600 * Arcsec;
 			Assert.Equal(-2, grid.ComputeTransformation(ref lon, ref lat, 0));
+			Assert.Equal(9 * 3600 * Arcsec, lon);
 		}
 
 		[Fact]

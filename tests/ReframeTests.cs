@@ -50,6 +50,10 @@ namespace dortavel.geodesy.tests
 			Assert.Equal(500.1310, h, 1e-4);
 			Assert.Equal(600000, e);
 			Assert.Equal(200000, n);
+			e = 0;
+			n = 0;
+			Assert.Equal(1, Reframe().ComputeReframe(ref e, ref n, ref h, 0, 0, 1, 0));
+			Assert.Equal(500, h, 1e-4);
 		}
 
 		[Fact]

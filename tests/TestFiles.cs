@@ -34,6 +34,7 @@ namespace dortavel.geodesy.tests
 		/// <summary>
 		/// One 20 km square at LV03 500000/100000 split into two counter-clockwise triangles; the
 		/// second frame is the first moved by (shiftE, shiftN). Extra triangle lines are appended.
+		/// The title has an umlaut and the file ends with a blank line.
 		/// </summary>
 		public static void WriteMesh(string path, string thirdHeader, double shiftE, double shiftN, params string[] extraTriangles)
 		{
@@ -42,7 +43,7 @@ namespace dortavel.geodesy.tests
 			double[] north = { 100000, 100000, 120000, 120000 };
 			using (StreamWriter w = new StreamWriter(path))
 			{
-				w.WriteLine("TEST MESH");
+				w.WriteLine("TEST MESH Zürich");
 				w.WriteLine("");
 				w.WriteLine(thirdHeader);
 				w.WriteLine("T00001 " + Name("A") + " " + Name("B") + " " + Name("C"));
@@ -57,6 +58,7 @@ namespace dortavel.geodesy.tests
 				w.WriteLine("$$PK NEW");
 				for (int i = 0; i < 4; i++)
 					w.WriteLine(Point(names[i], east[i] + shiftE, north[i] + shiftN));
+				w.WriteLine("");
 			}
 		}
 

@@ -351,7 +351,7 @@ namespace dortavel.geodesy.fineltra
 			for (int i=0; i<3; i++) {
 				buf=sr.ReadLine().PadRight(80,' ').Substring(0,80);
 				// Only the third line is checked; all three are copied, padded or cut to 80
-				// characters.
+				// characters and written as 80 ASCII bytes, as the reader takes them.
 				if ( i==2 && buf.Substring(0,30).ToUpper() != "DREIECKSVERMASCHUNGSDEFINITION") {
 					sr.Close();
 					ascii.Close();
@@ -360,7 +360,7 @@ namespace dortavel.geodesy.fineltra
 					return -2;
 				}
 				
-				bw.Write(enc.GetBytes ( buf ));
+				bw.Write(Encoding.ASCII.GetBytes ( buf ));
 			}
 			
 			// Check all triangles to remove expired name
@@ -426,9 +426,9 @@ namespace dortavel.geodesy.fineltra
 				if ( buf.Substring(0,4) == "-999" ) break;				
 	
 				pt.name = buf.Substring(0,14);
-				// Parsed with the current culture's number format.
-				pt.e = System.Convert.ToDouble(buf.Substring(15,12));
-				pt.n = System.Convert.ToDouble(buf.Substring(27,12));
+				// Parsed with the invariant number format, whatever the machine's culture.
+				pt.e = System.Convert.ToDouble(buf.Substring(15,12), System.Globalization.CultureInfo.InvariantCulture);
+				pt.n = System.Convert.ToDouble(buf.Substring(27,12), System.Globalization.CultureInfo.InvariantCulture);
 				pt.yearAdd = buf.Substring(40,4).Trim();
 				if ( pt.yearAdd == "" ) pt.yearAdd = null;
 				try {
@@ -454,12 +454,14 @@ namespace dortavel.geodesy.fineltra
 
 			Hashtable hshLV95 = new Hashtable();
 			
-			// The LV95 point list runs to the end of the file; there is no terminator line.
+			// The LV95 point list runs to the end of the file; there is no terminator line, and
+			// blank lines are skipped.
 			while ( sr.Peek() > 0 ) {
 				buf=sr.ReadLine().PadRight(44,' ');
+				if ( buf.Trim() == "" ) continue;
 				pt.name = buf.Substring(0,14);
-				pt.e = System.Convert.ToDouble(buf.Substring(15,12));
-				pt.n = System.Convert.ToDouble(buf.Substring(27,12));
+				pt.e = System.Convert.ToDouble(buf.Substring(15,12), System.Globalization.CultureInfo.InvariantCulture);
+				pt.n = System.Convert.ToDouble(buf.Substring(27,12), System.Globalization.CultureInfo.InvariantCulture);
 				pt.yearAdd = buf.Substring(40,4).Trim();
 				if ( pt.yearAdd == "" ) pt.yearAdd = null;
 				try {

@@ -117,7 +117,9 @@ namespace dortavel.geodesy.fineltra
 				if (result < 0 )
 					return result;
 				
-				endOfFineltraExtInit();
+				result = endOfFineltraExtInit();
+				if (result < 0)
+					return result;
 
 			}
 
@@ -645,17 +647,17 @@ namespace dortavel.geodesy.fineltra
 		private static int endOfFineltraExtInit()
 		{
 			m_surf = new double [3];
-			m_FileAlreadyRead = true;
 			GetCoordExtents();
 			// The two frames are told apart purely by which extent box contains the input. If the
 			// boxes overlap, an input could be read in the wrong frame, so the dataset is rejected
-			// with -6.
+			// with -6 and is not marked as loaded.
 			if (CoordExtents.LV03MinX <= CoordExtents.LV95MaxX
 				&& CoordExtents.LV03MaxX >= CoordExtents.LV95MinX
 				&& CoordExtents.LV03MinY <= CoordExtents.LV95MaxY
 				&& CoordExtents.LV03MaxY >= CoordExtents.LV95MinY)
 				return -6;
 			
+			m_FileAlreadyRead = true;
 			return 0;
 		}
 
@@ -700,8 +702,8 @@ namespace dortavel.geodesy.fineltra
 			//copy first 3 lines
 			for(int i = 0; i<3; i++)
 			{
-				// Each header line is cut or padded to exactly 80 characters to keep the binary
-				// layout fixed.
+				// Each header line is cut or padded to exactly 80 characters and written as ASCII,
+				// one byte a character, to keep the binary layout fixed.
 				sLine = srasciifile.ReadLine().PadRight(80, ' ').Substring(0, 80);
 				
 				//check first char, 
@@ -714,7 +716,7 @@ namespace dortavel.geodesy.fineltra
 					binfs.Close();
 					return -2;
 				}
-				enc = ta.GetBytes(sLine);
+				enc = Encoding.ASCII.GetBytes(sLine);
 				binww.Write(enc);
 			}
 
@@ -800,8 +802,8 @@ namespace dortavel.geodesy.fineltra
 					break;
 					
 				tempPoint.name = sLine.Substring(0, 14);
-				tempPoint.e = Convert.ToDouble(sLine.Substring(15, 12));
-				tempPoint.n = Convert.ToDouble(sLine.Substring(27, 12));
+				tempPoint.e = Convert.ToDouble(sLine.Substring(15, 12), System.Globalization.CultureInfo.InvariantCulture);
+				tempPoint.n = Convert.ToDouble(sLine.Substring(27, 12), System.Globalization.CultureInfo.InvariantCulture);
 				tempPoint.yearAdd = sLine.Substring(40, 4).Trim();
 
 				if (tempPoint.yearAdd == "")
@@ -835,15 +837,18 @@ namespace dortavel.geodesy.fineltra
 			outputFrameName = sLine.Substring(4, sLine.Length-4).Trim();
 
 			Hashtable outpointshash = new Hashtable();
-			// Output points are read until end of file, with no terminator line.
+			// Output points are read until end of file, with no terminator line; blank lines are
+			// skipped.
 			while(srasciifile.Peek() > 0)
 			{
 				sLine = srasciifile.ReadLine().PadRight(44, ' '); 
+				if (sLine.Trim() == "")
+					continue;
 
 				tempPoint.name = sLine.Substring(0, 14);
 
-				tempPoint.e = Convert.ToDouble(sLine.Substring(15, 12));
-				tempPoint.n = Convert.ToDouble(sLine.Substring(27, 12));
+				tempPoint.e = Convert.ToDouble(sLine.Substring(15, 12), System.Globalization.CultureInfo.InvariantCulture);
+				tempPoint.n = Convert.ToDouble(sLine.Substring(27, 12), System.Globalization.CultureInfo.InvariantCulture);
 				tempPoint.yearAdd = sLine.Substring(40, 4).Trim();
 				if (tempPoint.yearAdd == "")
 				{

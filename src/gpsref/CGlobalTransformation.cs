@@ -97,9 +97,8 @@ namespace dortavel.geodesy.gpsref.global_transformation {
                 f = a / System.Math.Sqrt(1 - c * (System.Math.Sin(prev_lat) * System.Math.Sin(prev_lat)));
                 lat = System.Math.Atan(tg_theta / (1 - f * c / (System.Math.Sqrt(X * X + Y * Y) / System.Math.Cos(prev_lat))));
             }
-            // Atan(Y/X) cannot tell quadrants apart, so the longitude is only right for X > 0. X =
-            // 0 gives ±π/2, or NaN at the pole.
-            lon = System.Math.Atan(Y / X);
+            // Atan2 keeps the quadrant, so X <= 0 gives the right longitude too.
+            lon = System.Math.Atan2(Y, X);
             height = (double)(System.Math.Sqrt(X * X + Y * Y) / System.Math.Cos(lat) - f);
         }
 
@@ -126,7 +125,7 @@ namespace dortavel.geodesy.gpsref.global_transformation {
                 if (System.Math.Abs(lat - prev_lat) < 0.00000000001)
                     break;
             }
-            lon = System.Math.Atan(Y / X);
+            lon = System.Math.Atan2(Y, X);
         }
 
         public static void GeographicToGeocentric(double lat, double lon, double h, string ellipsoid, ref double X, ref double Y, ref double Z) {

@@ -242,6 +242,18 @@ namespace dortavel.geodesy.grid
                     }
                     return num;
                 }
+                finally
+                {
+                    // Also closes the file when a header label does not match.
+                    if (reader != null)
+                    {
+                        reader.Close();
+                    }
+                    if (input != null)
+                    {
+                        input.Close();
+                    }
+                }
             }
             return -1;
         }
@@ -376,6 +388,9 @@ namespace dortavel.geodesy.grid
         {
             grid_col = Convert.ToInt32(Math.Floor(Math.Abs(((this.sub_grids[subGrid].e_long - lon) / this.sub_grids[subGrid].long_inc))));
             grid_line = Convert.ToInt32(Math.Floor(((lat - this.sub_grids[subGrid].s_lat) / this.sub_grids[subGrid].lat_inc)));
+            // A point on the west or north border takes the last cell, whose far nodes exist.
+            grid_col = Math.Min(grid_col, this.sub_grids[subGrid].c_count - 2);
+            grid_line = Math.Min(grid_line, this.sub_grids[subGrid].l_count - 2);
         }
 
         /// <summary>
@@ -402,6 +417,8 @@ namespace dortavel.geodesy.grid
             }
             // Converts radians to arc seconds, using 180*3600/pi = 206264.806. Longitude is
             // negated to match the grid's west-positive convention.
+            double lon_in = longitude;
+            double lat_in = latitude;
             longitude *= -206264.80624709635;
             latitude *= 206264.80624709635;
             int id = this.CheckBorder(longitude, latitude);
@@ -417,6 +434,9 @@ namespace dortavel.geodesy.grid
                 latitude *= 4.84813681109536E-06;
                 return 0;
             }
+            // Outside every subgrid the caller's coordinates are handed back unchanged.
+            longitude = lon_in;
+            latitude = lat_in;
             return -2;
         }
 
@@ -428,8 +448,7 @@ namespace dortavel.geodesy.grid
         /// </summary>
         private void BiLinear(int subGridId, int grid_col, int grid_line, double lon_p, double lat_p, ref double lon_corr, ref double lat_corr)
         {
-            // A point lying exactly on the north or west border yields grid_line+1 or grid_col+1
-            // beyond the last row or column. That index can land outside node_values.
+            // GridPos keeps grid_line+1 and grid_col+1 within the last row and column.
             NodeValues values = this.sub_grids[subGridId].GetNode(grid_col + 1, grid_line + 1);
             NodeValues values2 = this.sub_grids[subGridId].GetNode(grid_col, grid_line + 1);
             NodeValues values3 = this.sub_grids[subGridId].GetNode(grid_col + 1, grid_line);

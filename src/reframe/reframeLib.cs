@@ -96,12 +96,12 @@ namespace dortavel.geodesy.reframe
             }
             if (flag2)
             {
-                // When only the height changes, a converted copy of the position is used for the
-                // height lookup, and the caller's east and north are left untouched. That copy is
-                // only converted when altFrameIn is greater than 0.
+                // When only the height changes, a copy of the position in the planimetric frame 0
+                // is used for the height lookup, and the caller's east and north are left
+                // untouched. That copy is only converted when plaFrameIn is greater than 0.
                 double num3 = east;
                 double num4 = north;
-                if (altFrameIn > 0)
+                if (plaFrameIn > 0)
                 {
                     fineltra.computeFineltra(ref num3, ref num4, plaFrameIn);
                 }
