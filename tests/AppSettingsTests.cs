@@ -5,7 +5,7 @@ using Xunit;
 namespace dortavel.geodesy.tests
 {
 	/// <summary>
-	/// Job 14: settings read from and saved to the caller's XML file.
+	/// Settings read from and saved to the caller's XML file.
 	/// </summary>
 	public class AppSettingsTests
 	{

@@ -8,7 +8,7 @@ using Xunit;
 namespace dortavel.geodesy.tests
 {
 	/// <summary>
-	/// Jobs 4-6: the static mesh transformation, compiling a mesh and its index, and datasets
+	/// The static mesh transformation, compiling a mesh and its index, and datasets
 	/// loaded with frame detection.
 	/// </summary>
 	public class FineltraTests

@@ -6,7 +6,7 @@ using Xunit;
 namespace dortavel.geodesy.tests
 {
 	/// <summary>
-	/// Jobs 10-12: satellite frames, angle formats and the datum, ellipsoid and projection helpers.
+	/// Satellite frames, angle formats and the datum, ellipsoid and projection helpers.
 	/// </summary>
 	public class GpsrefTests
 	{

@@ -8,7 +8,7 @@ using Xunit;
 namespace dortavel.geodesy.tests
 {
 	/// <summary>
-	/// Jobs 7-9: the geoid and height system grids, read first from the embedded copies.
+	/// The geoid and height system grids, read first from the embedded copies.
 	/// </summary>
 	public class HeightTests
 	{

@@ -7,7 +7,7 @@ using Xunit;
 namespace dortavel.geodesy.tests
 {
 	/// <summary>
-	/// Job 13: a caller's NTv2 file, here one subgrid of 3 x 3 nodes over 7-8 E, 46-47 N.
+	/// A caller's NTv2 file, here one subgrid of 3 x 3 nodes over 7-8 E, 46-47 N.
 	/// </summary>
 	public class NTv2Tests
 	{

@@ -4,7 +4,7 @@ using Xunit;
 namespace dortavel.geodesy.tests
 {
 	/// <summary>
-	/// Jobs 1-3: what a COM client does through IReframe, on the shipped datasets folder.
+	/// What a COM client does through IReframe, on the shipped datasets folder.
 	/// </summary>
 	public class ReframeTests
 	{
