@@ -40,7 +40,7 @@ namespace dortavel.geodesy.grid
         {
             if (File.Exists(this.gridfile))
             {
-                int num = 1;
+                int record = 1;
                 FileStream input = null;
                 BinaryReader reader = null;
                 try
@@ -54,76 +54,76 @@ namespace dortavel.geodesy.grid
                     {
                         this.num_orec = reader.ReadInt32();
                         reader.ReadInt32();
-                        num++;
+                        record++;
                         if (new string(reader.ReadChars(8)) != "NUM_SREC")
                         {
-                            return num;
+                            return record;
                         }
                         this.num_srec = reader.ReadInt32();
                         reader.ReadInt32();
-                        num++;
+                        record++;
                         if (new string(reader.ReadChars(8)) != "NUM_FILE")
                         {
-                            return num;
+                            return record;
                         }
                         this.num_file = reader.ReadInt32();
                         reader.ReadInt32();
                         this.sub_grids = new SubGrid[this.num_file];
-                        num++;
+                        record++;
                         if (new string(reader.ReadChars(8)) != "GS_TYPE ")
                         {
-                            return num;
+                            return record;
                         }
                         this.gs_type = new string(reader.ReadChars(8));
                         // Only grids whose shifts are given in seconds are accepted. The
                         // arc-second conversions in ComputeTransformation depend on this.
                         if (this.gs_type != "SECONDS ")
                         {
-                            return num;
+                            return record;
                         }
-                        num++;
+                        record++;
                         if (new string(reader.ReadChars(8)) != "VERSION ")
                         {
-                            return num;
+                            return record;
                         }
                         this.version = new string(reader.ReadChars(8));
-                        num++;
+                        record++;
                         if (new string(reader.ReadChars(8)) != "SYSTEM_F")
                         {
-                            return num;
+                            return record;
                         }
                         this.system_f = new string(reader.ReadChars(8));
-                        num++;
+                        record++;
                         if (new string(reader.ReadChars(8)) != "SYSTEM_T")
                         {
-                            return num;
+                            return record;
                         }
                         this.system_t = new string(reader.ReadChars(8));
-                        num++;
+                        record++;
                         if (new string(reader.ReadChars(8)) != "MAJOR_F ")
                         {
-                            return num;
+                            return record;
                         }
                         this.major_f = reader.ReadDouble();
-                        num++;
+                        record++;
                         if (new string(reader.ReadChars(8)) != "MINOR_F ")
                         {
-                            return num;
+                            return record;
                         }
                         this.minor_f = reader.ReadDouble();
-                        num++;
+                        record++;
                         if (new string(reader.ReadChars(8)) != "MAJOR_T ")
                         {
-                            return num;
+                            return record;
                         }
                         this.major_t = reader.ReadDouble();
-                        num++;
+                        record++;
                         if (new string(reader.ReadChars(8)) != "MINOR_T ")
                         {
-                            return num;
+                            return record;
                         }
                         this.minor_t = reader.ReadDouble();
-                        num++;
+                        record++;
                         // This replaces the array allocated after NUM_FILE, and its length is the
                         // same.
                         this.sub_grids = new SubGrid[this.num_file];
@@ -131,71 +131,71 @@ namespace dortavel.geodesy.grid
                         {
                             if (new string(reader.ReadChars(8)) != "SUB_NAME")
                             {
-                                return num;
+                                return record;
                             }
                             string sub_name = new string(reader.ReadChars(8));
-                            num++;
+                            record++;
                             if (new string(reader.ReadChars(8)) != "PARENT  ")
                             {
-                                return num;
+                                return record;
                             }
                             string parent = new string(reader.ReadChars(8));
-                            num++;
+                            record++;
                             if (new string(reader.ReadChars(8)) != "CREATED ")
                             {
-                                return num;
+                                return record;
                             }
                             string created = new string(reader.ReadChars(8));
-                            num++;
+                            record++;
                             if (new string(reader.ReadChars(8)) != "UPDATED ")
                             {
-                                return num;
+                                return record;
                             }
                             string updated = new string(reader.ReadChars(8));
-                            num++;
+                            record++;
                             if (new string(reader.ReadChars(8)) != "S_LAT   ")
                             {
-                                return num;
+                                return record;
                             }
                             double s_lat = reader.ReadDouble();
-                            num++;
+                            record++;
                             if (new string(reader.ReadChars(8)) != "N_LAT   ")
                             {
-                                return num;
+                                return record;
                             }
                             double n_lat = reader.ReadDouble();
-                            num++;
+                            record++;
                             if (new string(reader.ReadChars(8)) != "E_LONG  ")
                             {
-                                return num;
+                                return record;
                             }
                             double e_long = reader.ReadDouble();
-                            num++;
+                            record++;
                             if (new string(reader.ReadChars(8)) != "W_LONG  ")
                             {
-                                return num;
+                                return record;
                             }
                             double w_long = reader.ReadDouble();
-                            num++;
+                            record++;
                             if (new string(reader.ReadChars(8)) != "LAT_INC ")
                             {
-                                return num;
+                                return record;
                             }
                             double lat_inc = reader.ReadDouble();
-                            num++;
+                            record++;
                             if (new string(reader.ReadChars(8)) != "LONG_INC")
                             {
-                                return num;
+                                return record;
                             }
                             double long_inc = reader.ReadDouble();
-                            num++;
+                            record++;
                             if (new string(reader.ReadChars(8)) != "GS_COUNT")
                             {
-                                return num;
+                                return record;
                             }
                             int count = reader.ReadInt32();
                             reader.ReadInt32();
-                            num++;
+                            record++;
                             // Each node holds four floats in this order: latitude shift, longitude
                             // shift, latitude accuracy and longitude accuracy. Nodes are stored
                             // row by row from s_lat upward, and within each row from e_long toward
@@ -215,20 +215,20 @@ namespace dortavel.geodesy.grid
                             }
                             // GS_COUNT is stored as a double here. Callers that loop over it, such
                             // as ToXYZ, compare an int against this double.
-                            this.sub_grids[i] = new SubGrid(sub_name, parent, created, updated, s_lat, n_lat, e_long, w_long, lat_inc, long_inc, (double) count, valuesArray);
+                            this.sub_grids[i] = new SubGrid(sub_name, parent, created, updated, s_lat, n_lat, e_long, w_long, lat_inc, long_inc, count, valuesArray);
                         }
                         if (new string(reader.ReadChars(8)) != "END     ")
                         {
-                            return num;
+                            return record;
                         }
                         // The END record carries 8 bytes of padding, which are read and discarded.
                         reader.ReadDouble();
-                        num++;
+                        record++;
                         reader.Close();
                         input.Close();
                         return 0;
                     }
-                    return num;
+                    return record;
                 }
                 catch (Exception)
                 {
@@ -240,7 +240,7 @@ namespace dortavel.geodesy.grid
                     {
                         input.Close();
                     }
-                    return num;
+                    return record;
                 }
                 finally
                 {
@@ -313,40 +313,39 @@ namespace dortavel.geodesy.grid
             {
                 double e_long = this.sub_grids[subGridId].e_long;
                 double s_lat = this.sub_grids[subGridId].s_lat;
-                double num3 = 0.0;
-                double num4 = 0.0;
+                double lon_shifted = 0.0;
+                double lat_shifted = 0.0;
                 // Number of nodes per row. For example, a grid with e_long 0, w_long 100 and
                 // long_inc 10 gives 1 + 100/10 = 11 columns.
-                int num5 = Convert.ToInt32((double) (1.0 + ((this.sub_grids[subGridId].w_long - this.sub_grids[subGridId].e_long) / this.sub_grids[subGridId].long_inc)));
-                int num6 = Convert.ToInt32((double) (1.0 + ((this.sub_grids[subGridId].n_lat - this.sub_grids[subGridId].s_lat) / this.sub_grids[subGridId].lat_inc)));
-                int num7 = 1;
-                int num8 = 1;
+                int columns = Convert.ToInt32(1.0 + ((this.sub_grids[subGridId].w_long - this.sub_grids[subGridId].e_long) / this.sub_grids[subGridId].long_inc));
+                int col = 1;
+                int line = 1;
                 writer.WriteLine("ID Lon Lat Lon1 Lat1 Lon2 Lat2 Lon3 Lat3 Line Col");
                 for (int i = 0; i < this.sub_grids[subGridId].gs_count; i++)
                 {
                     NodeValues values = this.sub_grids[subGridId].GetNode(i);
                     // Shifted node position in arc seconds. Longitude is negated on output so that
                     // east is reported as positive.
-                    num3 = e_long + values.GetLonShift();
-                    num4 = s_lat + values.GetLatShift();
+                    lon_shifted = e_long + values.GetLonShift();
+                    lat_shifted = s_lat + values.GetLatShift();
                     writer.WriteLine(string.Concat(new object[] { 
-                        i, " ", (-e_long / 3600.0).ToString("0.000000"), " ", (s_lat / 3600.0).ToString("0.000000"), " ", (-num3 / 3600.0).ToString("0.000000"), " ", (num4 / 3600.0).ToString("0.000000"), " ", 
-                        (-e_long).ToString("0.000000"), " ", s_lat.ToString("0.000000"), " ", (-num3).ToString("0.000000"), " ", num4.ToString("0.000000"), " ", num8, 
-                        " ", num7
+                        i, " ", (-e_long / 3600.0).ToString("0.000000"), " ", (s_lat / 3600.0).ToString("0.000000"), " ", (-lon_shifted / 3600.0).ToString("0.000000"), " ", (lat_shifted / 3600.0).ToString("0.000000"), " ", 
+                        (-e_long).ToString("0.000000"), " ", s_lat.ToString("0.000000"), " ", (-lon_shifted).ToString("0.000000"), " ", lat_shifted.ToString("0.000000"), " ", line, 
+                        " ", col
                      }));
                     // When the last column of a row is reached, the next node starts a new row one
                     // lat_inc further north.
-                    if (num7 == num5)
+                    if (col == columns)
                     {
-                        num8++;
-                        num7 = 1;
+                        line++;
+                        col = 1;
                         e_long = this.sub_grids[subGridId].e_long;
                         s_lat += this.sub_grids[subGridId].lat_inc;
                     }
                     else
                     {
                         e_long += this.sub_grids[subGridId].long_inc;
-                        num7++;
+                        col++;
                     }
                 }
             }
@@ -364,20 +363,20 @@ namespace dortavel.geodesy.grid
         /// </summary>
         private int CheckBorder(double longitude, double latitude)
         {
-            int num = -1;
+            int id = -1;
             for (int i = 0; i < this.num_file; i++)
             {
                 if ((((this.sub_grids[i].e_long <= longitude) && (this.sub_grids[i].w_long >= longitude)) && (this.sub_grids[i].s_lat <= latitude)) && (this.sub_grids[i].n_lat >= latitude))
                 {
-                    num = i;
+                    id = i;
                     continue;
                 }
-                if (num > i)
+                if (id > i)
                 {
-                    return num;
+                    return id;
                 }
             }
-            return num;
+            return id;
         }
 
         /// <summary>
@@ -403,15 +402,15 @@ namespace dortavel.geodesy.grid
         {
             int grid_col = 0;
             int grid_line = 0;
-            int num3 = 0;
+            int result = 0;
             double lon_corr = 0.0;
             double lat_corr = 0.0;
             if (!this.m_FileAlreadyRead)
             {
-                num3 = this.ReadData();
-                if (num3 != 0)
+                result = this.ReadData();
+                if (result != 0)
                 {
-                    return num3;
+                    return result;
                 }
                 this.m_FileAlreadyRead = true;
             }
@@ -426,8 +425,8 @@ namespace dortavel.geodesy.grid
             {
                 this.GridPos(longitude, latitude, id, ref grid_col, ref grid_line);
                 this.BiLinear(id, grid_col, grid_line, longitude, latitude, ref lon_corr, ref lat_corr);
-                longitude -= Math.Sign((double) (((double) flag) - 0.5)) * lon_corr;
-                latitude -= Math.Sign((double) (((double) flag) - 0.5)) * lat_corr;
+                longitude -= Math.Sign(flag - 0.5) * lon_corr;
+                latitude -= Math.Sign(flag - 0.5) * lat_corr;
                 // Converts back to radians, using 1/206264.806, and restores east-positive
                 // longitude.
                 longitude *= -4.84813681109536E-06;
@@ -441,27 +440,26 @@ namespace dortavel.geodesy.grid
         }
 
         /// <summary>
-        /// Bilinear interpolation over the four corner nodes of the cell. num6 is the fractional
-        /// position in latitude and num7 the fractional position in longitude, both between 0 and 1
-        /// inside the cell. For example, a point at the middle of a cell yields the average of the
-        /// four shifts.
+        /// Bilinear interpolation over the four corner nodes of the cell. lat_frac is the
+        /// fractional position in latitude and lon_frac the fractional position in longitude, both
+        /// between 0 and 1 inside the cell. For example, a point at the middle of a cell yields the
+        /// average of the four shifts.
         /// </summary>
         private void BiLinear(int subGridId, int grid_col, int grid_line, double lon_p, double lat_p, ref double lon_corr, ref double lat_corr)
         {
             // GridPos keeps grid_line+1 and grid_col+1 within the last row and column.
-            NodeValues values = this.sub_grids[subGridId].GetNode(grid_col + 1, grid_line + 1);
-            NodeValues values2 = this.sub_grids[subGridId].GetNode(grid_col, grid_line + 1);
-            NodeValues values3 = this.sub_grids[subGridId].GetNode(grid_col + 1, grid_line);
-            NodeValues values4 = this.sub_grids[subGridId].GetNode(grid_col, grid_line);
-            double num = this.sub_grids[subGridId].s_lat + (grid_line * this.sub_grids[subGridId].lat_inc);
-            double num2 = num + this.sub_grids[subGridId].lat_inc;
-            double num3 = this.sub_grids[subGridId].e_long + (grid_col * this.sub_grids[subGridId].long_inc);
-            double num4 = num3 + this.sub_grids[subGridId].long_inc;
-            double num5 = num4;
-            double num6 = (lat_p - num) / (num2 - num);
-            double num7 = (lon_p - num3) / (num5 - num3);
-            lon_corr = values4.GetLonShift() + (((values2.GetLonShift() - values4.GetLonShift()) * num6) + ((values3.GetLonShift() - values4.GetLonShift()) * num7)) + (((((values4.GetLonShift() - values2.GetLonShift()) + values.GetLonShift()) - values3.GetLonShift()) * num6) * num7);
-            lat_corr = values4.GetLatShift() + (((values2.GetLatShift() - values4.GetLatShift()) * num6) + ((values3.GetLatShift() - values4.GetLatShift()) * num7)) + (((((values4.GetLatShift() - values2.GetLatShift()) + values.GetLatShift()) - values3.GetLatShift()) * num6) * num7);
+            NodeValues north_west = this.sub_grids[subGridId].GetNode(grid_col + 1, grid_line + 1);
+            NodeValues north_east = this.sub_grids[subGridId].GetNode(grid_col, grid_line + 1);
+            NodeValues south_west = this.sub_grids[subGridId].GetNode(grid_col + 1, grid_line);
+            NodeValues south_east = this.sub_grids[subGridId].GetNode(grid_col, grid_line);
+            double lat_south = this.sub_grids[subGridId].s_lat + (grid_line * this.sub_grids[subGridId].lat_inc);
+            double lat_north = lat_south + this.sub_grids[subGridId].lat_inc;
+            double lon_east = this.sub_grids[subGridId].e_long + (grid_col * this.sub_grids[subGridId].long_inc);
+            double lon_west = lon_east + this.sub_grids[subGridId].long_inc;
+            double lat_frac = (lat_p - lat_south) / (lat_north - lat_south);
+            double lon_frac = (lon_p - lon_east) / (lon_west - lon_east);
+            lon_corr = south_east.GetLonShift() + (((north_east.GetLonShift() - south_east.GetLonShift()) * lat_frac) + ((south_west.GetLonShift() - south_east.GetLonShift()) * lon_frac)) + (((((south_east.GetLonShift() - north_east.GetLonShift()) + north_west.GetLonShift()) - south_west.GetLonShift()) * lat_frac) * lon_frac);
+            lat_corr = south_east.GetLatShift() + (((north_east.GetLatShift() - south_east.GetLatShift()) * lat_frac) + ((south_west.GetLatShift() - south_east.GetLatShift()) * lon_frac)) + (((((south_east.GetLatShift() - north_east.GetLatShift()) + north_west.GetLatShift()) - south_west.GetLatShift()) * lat_frac) * lon_frac);
         }
 
         private class NodeValues
@@ -521,8 +519,8 @@ namespace dortavel.geodesy.grid
                 this.long_inc = long_inc;
                 // l_count and c_count are derived from the bounds rather than from GS_COUNT.
                 // GetNode(col, line) relies on c_count to compute the row stride.
-                this.l_count = Convert.ToInt32((double) (1.0 + ((n_lat - s_lat) / lat_inc)));
-                this.c_count = Convert.ToInt32((double) (1.0 + ((w_long - e_long) / long_inc)));
+                this.l_count = Convert.ToInt32(1.0 + ((n_lat - s_lat) / lat_inc));
+                this.c_count = Convert.ToInt32(1.0 + ((w_long - e_long) / long_inc));
                 this.gs_count = gs_count;
                 this.node_values = node_values;
             }
