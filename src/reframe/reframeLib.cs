@@ -16,23 +16,23 @@ namespace dortavel.geodesy.reframe
         [ComVisible(true)]
         public int ComputeGpsref(ref double east_x_lon, ref double north_y_lat, ref double height_z, int flag)
         {
-            int num = 0;
+            int direction = 0;
             switch (flag)
             {
                 case 0:
-                    num = 1;
+                    direction = 1;
                     break;
 
                 case 1:
-                    num = 4;
+                    direction = 4;
                     break;
 
                 case 2:
-                    num = -1;
+                    direction = -1;
                     break;
 
                 case 3:
-                    num = -4;
+                    direction = -4;
                     break;
 
                 default:
@@ -40,7 +40,7 @@ namespace dortavel.geodesy.reframe
             }
             // The public flag values 0 to 3 are mapped onto the internal direction codes. Any
             // internal result other than 0 is reported as -1.
-            return (CGPSref.ComputeGPSref(ref east_x_lon, ref north_y_lat, ref height_z, num) == 0) ? 1 : -1;
+            return (CGPSref.ComputeGPSref(ref east_x_lon, ref north_y_lat, ref height_z, direction) == 0) ? 1 : -1;
         }
 
         /// <summary>
@@ -52,8 +52,8 @@ namespace dortavel.geodesy.reframe
         public int ComputeReframe(ref double east, ref double north, ref double height, int plaFrameIn, int plaFrameOut, int altFrameIn, int altFrameOut)
         {
             CFineltra fineltra = new CFineltra();
-            bool flag = plaFrameIn != plaFrameOut;
-            bool flag2 = altFrameIn != altFrameOut;
+            bool planimetryChanges = plaFrameIn != plaFrameOut;
+            bool altimetryChanges = altFrameIn != altFrameOut;
             if (((plaFrameIn < 0) || (plaFrameIn > 1)) || ((plaFrameOut < 0) || (plaFrameOut > 1)))
             {
                 return -4;
@@ -62,50 +62,50 @@ namespace dortavel.geodesy.reframe
             {
                 return -5;
             }
-            int num = 0;
-            if (flag && flag2)
+            int result = 0;
+            if (planimetryChanges && altimetryChanges)
             {
                 // The altimetric step needs coordinates in the planimetric frame 0. When the input
                 // is in frame 1, the position is converted first. Otherwise heights are
                 // transformed before the position changes.
                 if (plaFrameIn == 1)
                 {
-                    int num2 = fineltra.computeFineltra(ref east, ref north, plaFrameIn);
-                    if (num2 >= -1)
+                    int planimetryResult = fineltra.computeFineltra(ref east, ref north, plaFrameIn);
+                    if (planimetryResult >= -1)
                     {
-                        num = reframeLib.TransformAltimetry(ref height, east, north, altFrameIn, altFrameOut);
+                        result = reframeLib.TransformAltimetry(ref height, east, north, altFrameIn, altFrameOut);
                     }
                     // A non-1 status from the planimetric step takes precedence when the height
                     // step succeeded.
-                    if ((num == 1) && (num2 != 1))
+                    if ((result == 1) && (planimetryResult != 1))
                     {
-                        num = num2;
+                        result = planimetryResult;
                     }
-                    return num;
+                    return result;
                 }
-                num = reframeLib.TransformAltimetry(ref height, east, north, altFrameIn, altFrameOut);
-                if (num != 1)
+                result = reframeLib.TransformAltimetry(ref height, east, north, altFrameIn, altFrameOut);
+                if (result != 1)
                 {
-                    return num;
+                    return result;
                 }
                 return fineltra.computeFineltra(ref east, ref north, plaFrameIn);
             }
-            if (flag)
+            if (planimetryChanges)
             {
                 return fineltra.computeFineltra(ref east, ref north, plaFrameIn);
             }
-            if (flag2)
+            if (altimetryChanges)
             {
                 // When only the height changes, a copy of the position in the planimetric frame 0
                 // is used for the height lookup, and the caller's east and north are left
                 // untouched. That copy is only converted when plaFrameIn is greater than 0.
-                double num3 = east;
-                double num4 = north;
+                double eastLV03 = east;
+                double northLV03 = north;
                 if (plaFrameIn > 0)
                 {
-                    fineltra.computeFineltra(ref num3, ref num4, plaFrameIn);
+                    fineltra.computeFineltra(ref eastLV03, ref northLV03, plaFrameIn);
                 }
-                return reframeLib.TransformAltimetry(ref height, num3, num4, altFrameIn, altFrameOut);
+                return reframeLib.TransformAltimetry(ref height, eastLV03, northLV03, altFrameIn, altFrameOut);
             }
             return -6;
         }
@@ -127,12 +127,12 @@ namespace dortavel.geodesy.reframe
         /// </summary>
         private static int TransformAltimetry(ref double height, double east, double north, int altFrameIn, int altFrameOut)
         {
-            CHtrans htrans4 = new CHtrans();
+            CHtrans htrans = new CHtrans();
             CGeoid geoid = new CGeoid();
             int altrans = 0;
             if (altFrameIn == 0)
             {
-                altrans = htrans4.computeHtrans(ref height, east, north, 0);
+                altrans = htrans.computeHtrans(ref height, east, north, 0);
                 if (altrans == -2)
                 {
                     altrans = -11;
@@ -150,7 +150,7 @@ namespace dortavel.geodesy.reframe
             {
                 if (altFrameOut == 0)
                 {
-                    altrans = htrans4.computeHtrans(ref height, east, north, 1);
+                    altrans = htrans.computeHtrans(ref height, east, north, 1);
                     if (altrans == -2)
                     {
                         altrans = -11;
@@ -174,7 +174,7 @@ namespace dortavel.geodesy.reframe
                 }
                 if ((altFrameOut == 0) && (altrans == 1))
                 {
-                    altrans = htrans4.computeHtrans(ref height, east, north, 1);
+                    altrans = htrans.computeHtrans(ref height, east, north, 1);
                     if (altrans == -2)
                     {
                         altrans = -11;
