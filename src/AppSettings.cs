@@ -38,10 +38,10 @@ namespace dortavel.geodesy
             try
             {
                 XmlNode node;
-                XmlNode node2;
-                if (((node = this.GetSection(section)) != null) && ((node2 = this.GetSetting(node, setting)) != null))
+                XmlNode settingNode;
+                if (((node = this.GetSection(section)) != null) && ((settingNode = this.GetSetting(node, setting)) != null))
                 {
-                    node2.ParentNode.RemoveChild(node2);
+                    settingNode.ParentNode.RemoveChild(settingNode);
                     this.xmlDoc.Save(this.filename);
                     return true;
                 }
@@ -62,10 +62,10 @@ namespace dortavel.geodesy
             try
             {
                 XmlNode node;
-                XmlNode node2;
-                if (((node = this.GetSection(section)) != null) && ((node2 = this.GetSetting(node, setting, attrName, attrValue)) != null))
+                XmlNode settingNode;
+                if (((node = this.GetSection(section)) != null) && ((settingNode = this.GetSetting(node, setting, attrName, attrValue)) != null))
                 {
-                    node2.ParentNode.RemoveChild(node2);
+                    settingNode.ParentNode.RemoveChild(settingNode);
                     this.xmlDoc.Save(this.filename);
                     return true;
                 }
@@ -407,10 +407,10 @@ namespace dortavel.geodesy
                 XmlNode node;
                 if ((node = this.GetSection(section)) != null)
                 {
-                    XmlNode node2;
-                    if ((node2 = this.GetSetting(node, setting)) != null)
+                    XmlNode settingNode;
+                    if ((settingNode = this.GetSetting(node, setting)) != null)
                     {
-                        return node2.InnerText;
+                        return settingNode.InnerText;
                     }
                     return defaultValue;
                 }
@@ -433,16 +433,16 @@ namespace dortavel.geodesy
                 XmlNode node;
                 if ((node = this.GetSection(section)) != null)
                 {
-                    XmlNode node2;
-                    if ((node2 = this.GetSetting(node, setting)) != null)
+                    XmlNode settingNode;
+                    if ((settingNode = this.GetSetting(node, setting)) != null)
                     {
-                        node2.InnerText = newValue.ToString();
+                        settingNode.InnerText = newValue.ToString();
                     }
                     else
                     {
-                        XmlElement element2;
-                        (element2 = this.xmlDoc.CreateElement(setting)).InnerText = newValue.ToString();
-                        node.AppendChild(element2);
+                        XmlElement settingElement;
+                        (settingElement = this.xmlDoc.CreateElement(setting)).InnerText = newValue.ToString();
+                        node.AppendChild(settingElement);
                     }
                     this.xmlDoc.Save(this.filename);
                     return true;
