@@ -30,8 +30,8 @@ namespace dortavel.geodesy.gpsref
 			double x = 0;
 			double y = 0;
 			double z = 0;
-			double fi = 0;
-			double @long = 0;
+			double lon = 0;
+			double lat = 0;
 			double hellp = 0;
 
 			// Zero counts as the outbound direction, so flag 0 range-checks the input and then
@@ -46,8 +46,8 @@ namespace dortavel.geodesy.gpsref
 						// Geocentric input goes straight into the datum shift. Case 11 runs the
 						// same steps.
 						global_transformation.CGlobalTransformation.ChtrfTo1903Plus(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref @long, ref fi, ref hellp);
-						global_transformation.CGlobalTransformation.GeographicToSwissLV95(@long, fi, ref x, ref y);
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref lat, ref lon, ref hellp);
+						global_transformation.CGlobalTransformation.GeographicToSwissLV95(lat, lon, ref x, ref y);
 						east = x;
 						north = y;
 						height = hellp;
@@ -56,16 +56,16 @@ namespace dortavel.geodesy.gpsref
 					case 3:
 					case 4:
 						// For longitude/latitude input, east carries longitude and north carries
-						// latitude; fi and @long are named the other way round.
-						fi = DegToRadAngle(east);
-						@long = DegToRadAngle(north);
+						// latitude.
+						lon = DegToRadAngle(east);
+						lat = DegToRadAngle(north);
 						hellp = height;
 						// Cases 2-5 and 40 build geocentric coordinates on GRS80; cases 10 and
 						// 12-15 use WGS84 instead. Swapping the name changes the result.
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "grs80", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "grs80", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.ChtrfTo1903Plus(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref @long, ref fi, ref hellp);
-						global_transformation.CGlobalTransformation.GeographicToSwissLV95(@long, fi, ref x, ref y);
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref lat, ref lon, ref hellp);
+						global_transformation.CGlobalTransformation.GeographicToSwissLV95(lat, lon, ref x, ref y);
 						east = x;
 						north = y;
 						height = hellp;
@@ -73,24 +73,24 @@ namespace dortavel.geodesy.gpsref
 					// Same as cases 2-4, except height is not written back, so the caller keeps
 					// the ellipsoidal height it passed in.
 					case 40:
-						fi = DegToRadAngle(east);
-						@long = DegToRadAngle(north);
+						lon = DegToRadAngle(east);
+						lat = DegToRadAngle(north);
 						hellp = height;
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "grs80", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "grs80", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.ChtrfTo1903Plus(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref @long, ref fi, ref hellp);
-						global_transformation.CGlobalTransformation.GeographicToSwissLV95(@long, fi, ref x, ref y);
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref lat, ref lon, ref hellp);
+						global_transformation.CGlobalTransformation.GeographicToSwissLV95(lat, lon, ref x, ref y);
 						east = x;
 						north = y;
 						break;
 					case 5:
-						fi = GonToRadAngle(east);
-						@long = GonToRadAngle(north);
+						lon = GonToRadAngle(east);
+						lat = GonToRadAngle(north);
 						hellp = height;
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "grs80", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "grs80", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.ChtrfTo1903Plus(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref @long, ref fi, ref hellp);
-						global_transformation.CGlobalTransformation.GeographicToSwissLV95(@long, fi, ref x, ref y);
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref lat, ref lon, ref hellp);
+						global_transformation.CGlobalTransformation.GeographicToSwissLV95(lat, lon, ref x, ref y);
 						east = x;
 						north = y;
 						height = hellp;
@@ -100,8 +100,8 @@ namespace dortavel.geodesy.gpsref
 						y = north;
 						z = height;
 						global_transformation.CGlobalTransformation.ChtrfTo1903Plus(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref @long, ref fi, ref hellp);
-						global_transformation.CGlobalTransformation.GeographicToSwissLV95(@long, fi, ref x, ref y);
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref lat, ref lon, ref hellp);
+						global_transformation.CGlobalTransformation.GeographicToSwissLV95(lat, lon, ref x, ref y);
 						east = x;
 						north = y;
 						height = hellp;
@@ -116,25 +116,25 @@ namespace dortavel.geodesy.gpsref
 					case 12:
 					case 13:
 					case 14:
-						fi = DegToRadAngle(east);
-						@long = DegToRadAngle(north);
+						lon = DegToRadAngle(east);
+						lat = DegToRadAngle(north);
 						hellp = height;
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "wgs84", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "wgs84", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.ChtrfTo1903Plus(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref @long, ref fi, ref hellp);
-						global_transformation.CGlobalTransformation.GeographicToSwissLV95(@long, fi, ref x, ref y);
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref lat, ref lon, ref hellp);
+						global_transformation.CGlobalTransformation.GeographicToSwissLV95(lat, lon, ref x, ref y);
 						east = x;
 						north = y;
 						height = hellp;
 						break;
 					case 15:
-						fi = GonToRadAngle(east);
-						@long = GonToRadAngle(north);
+						lon = GonToRadAngle(east);
+						lat = GonToRadAngle(north);
 						hellp = height;
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "wgs84", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "wgs84", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.ChtrfTo1903Plus(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref @long, ref fi, ref hellp);
-						global_transformation.CGlobalTransformation.GeographicToSwissLV95(@long, fi, ref x, ref y);
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "bessel", ref lat, ref lon, ref hellp);
+						global_transformation.CGlobalTransformation.GeographicToSwissLV95(lat, lon, ref x, ref y);
 						east = x;
 						north = y;
 						height = hellp;
@@ -154,10 +154,10 @@ namespace dortavel.geodesy.gpsref
 						x = east;
 						y = north;
 						hellp = height;
-						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref @long, ref fi);
+						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref lat, ref lon);
 						// The incoming height is taken as Bessel ellipsoidal height, which matches
 						// what the inbound direction returns.
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "bessel", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "bessel", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.Plus1903ToChtrf(ref x, ref y, ref z);
 						east = x;
 						north = y;
@@ -170,15 +170,15 @@ namespace dortavel.geodesy.gpsref
 						x = east;
 						y = north;
 						hellp = height;
-						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref @long, ref fi);
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "bessel", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref lat, ref lon);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "bessel", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.Plus1903ToChtrf(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "grs80", ref @long, ref fi, ref hellp);
-						fi = RadToDegAngle(fi);
-						@long = RadToDegAngle(@long);
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "grs80", ref lat, ref lon, ref hellp);
+						lon = RadToDegAngle(lon);
+						lat = RadToDegAngle(lat);
 						// Output repeats the inbound order: longitude in east, latitude in north.
-						east = fi;
-						north = @long;
+						east = lon;
+						north = lat;
 						height = hellp;
 						break;
 					// Mirrors case 40. The height parameter keeps its input value.
@@ -186,35 +186,35 @@ namespace dortavel.geodesy.gpsref
 						x = east;
 						y = north;
 						hellp = height;
-						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref @long, ref fi);
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "bessel", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref lat, ref lon);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "bessel", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.Plus1903ToChtrf(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "grs80", ref @long, ref fi, ref hellp);
-						fi = RadToDegAngle(fi);
-						@long = RadToDegAngle(@long);
-						east = fi;
-						north = @long;
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "grs80", ref lat, ref lon, ref hellp);
+						lon = RadToDegAngle(lon);
+						lat = RadToDegAngle(lat);
+						east = lon;
+						north = lat;
 						break;
 					case -5:
 						x = east;
 						y = north;
 						hellp = height;
-						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref @long, ref fi);
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "bessel", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref lat, ref lon);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "bessel", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.Plus1903ToChtrf(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "grs80", ref @long, ref fi, ref hellp);
-						fi = RadToGonAngle(fi);
-						@long = RadToGonAngle(@long);
-						east = fi;
-						north = @long;
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "grs80", ref lat, ref lon, ref hellp);
+						lon = RadToGonAngle(lon);
+						lat = RadToGonAngle(lat);
+						east = lon;
+						north = lat;
 						height = hellp;
 						break;
 					case -11:
 						x = east;
 						y = north;
 						hellp = height;
-						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref @long, ref fi);
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "bessel", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref lat, ref lon);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "bessel", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.Plus1903ToChtrf(ref x, ref y, ref z);
 						east = x;
 						north = y;
@@ -232,28 +232,28 @@ namespace dortavel.geodesy.gpsref
 						x = east;
 						y = north;
 						hellp = height;
-						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref @long, ref fi);
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "bessel", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref lat, ref lon);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "bessel", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.Plus1903ToChtrf(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "wgs84", ref @long, ref fi, ref hellp);
-						fi = RadToDegAngle(fi);
-						@long = RadToDegAngle(@long);
-						east = fi;
-						north = @long;
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "wgs84", ref lat, ref lon, ref hellp);
+						lon = RadToDegAngle(lon);
+						lat = RadToDegAngle(lat);
+						east = lon;
+						north = lat;
 						height = hellp;
 						break;
 					case -15:
 						x = east;
 						y = north;
 						hellp = height;
-						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref @long, ref fi);
-						global_transformation.CGlobalTransformation.GeographicToGeocentric(@long, fi, hellp, "bessel", ref x, ref y, ref z);
+						global_transformation.CGlobalTransformation.SwissLV95ToGeographic(x, y, ref lat, ref lon);
+						global_transformation.CGlobalTransformation.GeographicToGeocentric(lat, lon, hellp, "bessel", ref x, ref y, ref z);
 						global_transformation.CGlobalTransformation.Plus1903ToChtrf(ref x, ref y, ref z);
-						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "wgs84", ref @long, ref fi, ref hellp);
-						fi = RadToGonAngle(fi);
-						@long = RadToGonAngle(@long);
-						east = fi;
-						north = @long;
+						global_transformation.CGlobalTransformation.GeocentricToGeographic(x, y, z, "wgs84", ref lat, ref lon, ref hellp);
+						lon = RadToGonAngle(lon);
+						lat = RadToGonAngle(lat);
+						east = lon;
+						north = lat;
 						height = hellp;
 						break;
 				}
@@ -339,7 +339,7 @@ namespace dortavel.geodesy.gpsref
 				deg = (int)System.Math.Floor(dec);
 				min = (int)System.Math.Floor(System.Math.Round((dec - deg) * 60, 6));
 				sec = ((dec - deg) * 60 - min) * 60;
-				dms = tmpSgn * (deg + (double)min / 100.0 + (double)sec / 10000.0);
+				dms = tmpSgn * (deg + min / 100.0 + sec / 10000.0);
 			} else if ((format == "EM")) {
 				deg = (int)System.Math.Floor(dec);
 				double min_DblPrec = (dec - deg) * 60;
@@ -390,7 +390,7 @@ namespace dortavel.geodesy.gpsref
 		public static bool CheckLV95(ref double east, ref double north)
 		{
 			if (fineltra.CFineltra.CheckBorderLV95(east, north)) {
-				int return_code = fineltra.CFineltra.ComputeFineltra(ref east, ref north, 1);
+				fineltra.CFineltra.ComputeFineltra(ref east, ref north, 1);
 				return true;
 			} else {
 				return false;
