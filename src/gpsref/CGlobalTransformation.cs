@@ -77,7 +77,7 @@ namespace dortavel.geodesy.gpsref.global_transformation {
             double a = 0, b = 0;
             // An unknown ellipsoid name leaves a and b at 0 and the return value is ignored, so
             // the results come out as NaN or wrong. A null name throws.
-            CheckEllipoid(ellipsoid, ref a, ref b);
+            CheckEllipsoid(ellipsoid, ref a, ref b);
 
             double tg_theta;
             double f, prev_lat, c;
@@ -99,14 +99,14 @@ namespace dortavel.geodesy.gpsref.global_transformation {
             }
             // Atan2 keeps the quadrant, so X <= 0 gives the right longitude too.
             lon = System.Math.Atan2(Y, X);
-            height = (double)(System.Math.Sqrt(X * X + Y * Y) / System.Math.Cos(lat) - f);
+            height = System.Math.Sqrt(X * X + Y * Y) / System.Math.Cos(lat) - f;
         }
 
 
         public static void GeocentricToGeographic(double X, double Y, double Z, string ellipsoid,
             ref double lat, ref double lon, ref double height) {
             double a = 0, b = 0;
-            CheckEllipoid(ellipsoid, ref a, ref b);
+            CheckEllipsoid(ellipsoid, ref a, ref b);
 
             double prev_lat, c;
             double f = 0;
@@ -131,7 +131,7 @@ namespace dortavel.geodesy.gpsref.global_transformation {
         public static void GeographicToGeocentric(double lat, double lon, double h, string ellipsoid, ref double X, ref double Y, ref double Z) {
             double a = 0;
             double b = 0;
-            CheckEllipoid(ellipsoid, ref a, ref b);
+            CheckEllipsoid(ellipsoid, ref a, ref b);
 
             double c = (a * a - b * b) / (a * a);
             // f is the prime-vertical radius N = a/√(1−e²sin²φ), and c is e².
@@ -144,7 +144,7 @@ namespace dortavel.geodesy.gpsref.global_transformation {
         /// <summary>
         /// Matching ignores case. The bool result tells whether the name was known.
         /// </summary>
-        private static bool CheckEllipoid(string ellipsoid, ref double a, ref double b) {
+        private static bool CheckEllipsoid(string ellipsoid, ref double a, ref double b) {
             switch (ellipsoid.ToLower()) {
             case "bessel":
                 a = BIGSEMIAXE_BESSEL;
@@ -219,14 +219,14 @@ namespace dortavel.geodesy.gpsref.global_transformation {
             double lat2 = alpha * System.Math.Log(System.Math.Tan(Math.PI / 4 + lat / 2)) -
                     alpha * E / 2 * System.Math.Log((1 + E * System.Math.Sin(lat)) / (1 - E * System.Math.Sin(lat))) +
                     K;
-            // Despite its name, lon2 holds the latitude on the sphere, and lat2 above holds its
-            // Mercator-style value.
-            double lon2 = 2 * (System.Math.Atan(System.Math.Pow(Math.E, lat2)) - (Math.PI / 4));
+            // latSphere is the latitude on the sphere, and lat2 above holds its Mercator-style
+            // value.
+            double latSphere = 2 * (System.Math.Atan(System.Math.Pow(Math.E, lat2)) - (Math.PI / 4));
             double lon3 = alpha * (lon - (7.439583333333 / 180 * Math.PI));
             double lonBar = System.Math.Atan(System.Math.Sin(lon3) /
-                    (System.Math.Sin(b0) * System.Math.Tan(lon2) + System.Math.Cos(b0) * System.Math.Cos(lon3)));
-            double latBar = System.Math.Asin(System.Math.Cos(b0) * System.Math.Sin(lon2) -
-                    System.Math.Sin(b0) * System.Math.Cos(lon2) * System.Math.Cos(lon3));
+                    (System.Math.Sin(b0) * System.Math.Tan(latSphere) + System.Math.Cos(b0) * System.Math.Cos(lon3)));
+            double latBar = System.Math.Asin(System.Math.Cos(b0) * System.Math.Sin(latSphere) -
+                    System.Math.Sin(b0) * System.Math.Cos(latSphere) * System.Math.Cos(lon3));
 
             east = R * lonBar + EASTFALSINGLV95;
             // North uses the Mercator formula ½·ln((1+sin)/(1−sin)) on the rotated sphere.
