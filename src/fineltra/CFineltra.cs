@@ -75,18 +75,18 @@ namespace dortavel.geodesy.fineltra
 			m_rectangle=new Rectangle();
 			
 			if (!m_FileAlreadyRead) { 
-				int Success = ReadInputFineltra(throughCOM);
-				if (Success  == -2) // FileNotFoundException
+				int result = ReadInputFineltra(throughCOM);
+				if (result  == -2) // FileNotFoundException
 					return -2;
-				else if (Success == -3) // some other exception
+				else if (result == -3) // some other exception
 					return -3;
 				
 				// Must run before the index is read, because the index file is accepted only if
 				// its dimensions equal the ones computed here.
 				DimensionGrid();
-				Success = readSpatialIndexBin(throughCOM); // reads an already created spatial index file
-				if (Success < 0) 
-					return Success;
+				result = readSpatialIndexBin(throughCOM); // reads an already created spatial index file
+				if (result < 0) 
+					return result;
 			
 				m_surf = new double[3];
 				// Set only after both mesh and index loaded, so a failed load is attempted again
@@ -395,16 +395,16 @@ namespace dortavel.geodesy.fineltra
 				string T1 = lTriaLine.Substring(7,14);
 				string T2 = lTriaLine.Substring(22,14);
 				string T3 = lTriaLine.Substring(37,14);
-				string Success = lTriaLine.Substring(52,4).Trim();
-				string Exception = lTriaLine.Substring(57,4).Trim();
+				string start = lTriaLine.Substring(52,4).Trim();
+				string end = lTriaLine.Substring(57,4).Trim();
 
 				bw.Write( enc.GetBytes(TIN) );		
 				bw.Write( enc.GetBytes(T1) );
 				bw.Write( enc.GetBytes(T2) );
 				bw.Write( enc.GetBytes(T3) );
-				if ( Success != "" ) bw.Write( System.Convert.ToInt32( Success ) );
+				if ( start != "" ) bw.Write( System.Convert.ToInt32( start ) );
 				else bw.Write( System.Convert.ToInt32( (String)null ) );
-				if ( Exception != "" ) bw.Write( System.Convert.ToInt32( Exception ) );
+				if ( end != "" ) bw.Write( System.Convert.ToInt32( end ) );
 				else bw.Write( System.Convert.ToInt32( (String)null ) );
 
 			}
@@ -538,9 +538,9 @@ namespace dortavel.geodesy.fineltra
         /// </returns>
         public static bool buildSpatialIndexFile(String output)
         {
-            int Success = ReadInputFineltra(false); // False = no COM
+            int result = ReadInputFineltra(false); // False = no COM
 
-            if (Success == -2 || Success == -3)
+            if (result == -2 || result == -3)
                 return false;
             else
                 return writeSpatialIndexToFile(output);
@@ -563,9 +563,9 @@ namespace dortavel.geodesy.fineltra
                 using (FileStream fs = new FileStream(input, FileMode.Open, FileAccess.Read))
                 {
 
-                    int Success = ReadInputFineltra(fs);
+                    int result = ReadInputFineltra(fs);
 
-                    if (Success == -2 || Success == -3)
+                    if (result == -2 || result == -3)
                         return false;
                     else
                         return writeSpatialIndexToFile(output);
@@ -765,13 +765,13 @@ namespace dortavel.geodesy.fineltra
 		
 		private static void GridPosLV95(double Y, double X, out double Ygrd, out double Xgrd) {
  			
-			const double MaxLow=1042000;
-			const double MaxHigh=2460000;
+			const double MaxLowX=1042000;
+			const double MaxLowY=2460000;
 			
 			// Y is east and X is north. For example, 2600000/1200000 gives Ygrd 14.0 and Xgrd
 			// 15.8, which is cell [15,14].
-			Ygrd=(Y-MaxHigh)/SIZERECTANGLE;
-            Xgrd=(X-MaxLow)/SIZERECTANGLE;
+			Ygrd=(Y-MaxLowY)/SIZERECTANGLE;
+            Xgrd=(X-MaxLowX)/SIZERECTANGLE;
 			
  	    }	
  	    

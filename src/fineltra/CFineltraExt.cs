@@ -722,7 +722,7 @@ namespace dortavel.geodesy.fineltra
 
 			ArrayList acceptedGridLines = new ArrayList();
 
-			int snr = 0;
+			int triangleCount = 0;
 			while (true)
 			{
 				sLine = srasciifile.ReadLine().PadRight(67, ' '); 
@@ -735,38 +735,38 @@ namespace dortavel.geodesy.fineltra
 				// the number of kept lines.
 				if (sLine.Substring(57, 4).Trim() != "")
 				{
-					int start = Convert.ToInt32(sLine.Substring(57, 4).Trim());
+					int endYear = Convert.ToInt32(sLine.Substring(57, 4).Trim());
 					DateTime current = DateTime.Now;
-					if (start > current.Year)
+					if (endYear > current.Year)
 					{
 						acceptedGridLines.Add(sLine);
-						snr++;
+						triangleCount++;
 					}
 				}
 				else
 				{
 					acceptedGridLines.Add(sLine);
-					snr++;
+					triangleCount++;
 				}
 			}
 
-			binww.Write(snr);
-			string t1, t2, t3;
+			binww.Write(triangleCount);
+			string tin, t1, t2, t3;
 			foreach(string line in acceptedGridLines)
 			{
-				t1 = line.Substring(0, 6);
-				t2 = line.Substring(7, 14);
-				t3 = line.Substring(22, 14);
-				temp = line.Substring(37, 14);
+				tin = line.Substring(0, 6);
+				t1 = line.Substring(7, 14);
+				t2 = line.Substring(22, 14);
+				t3 = line.Substring(37, 14);
 				string start = line.Substring(52, 4).Trim();
 				string end = line.Substring(57, 4).Trim();
+				enc = ta.GetBytes(tin);
+				binww.Write(enc);
 				enc = ta.GetBytes(t1);
 				binww.Write(enc);
 				enc = ta.GetBytes(t2);
 				binww.Write(enc);
 				enc = ta.GetBytes(t3);
-				binww.Write(enc);
-				enc = ta.GetBytes(temp);
 				binww.Write(enc);
 				if (start != "")
 					binww.Write(Convert.ToInt32(start));
@@ -874,14 +874,14 @@ namespace dortavel.geodesy.fineltra
 				//save in the binaryfile the input coordinates of the triangle vertices
 				foreach(string line in acceptedGridLines)
 				{
-					t2 = line.Substring(7, 14);
-					t3 = line.Substring(22, 14);
-					temp = line.Substring(37, 14);
+					t1 = line.Substring(7, 14);
+					t2 = line.Substring(22, 14);
+					t3 = line.Substring(37, 14);
 					// A vertex name missing from a point table yields null, and the unbox throws.
 					// That is caught below and reported as -3.
-					a = (binPoint) inpointshash[t2];
-					b = (binPoint) inpointshash[t3];
-					c = (binPoint) inpointshash[temp];
+					a = (binPoint) inpointshash[t1];
+					b = (binPoint) inpointshash[t2];
+					c = (binPoint) inpointshash[t3];
 					binww.Write(a.e);
 					binww.Write(a.n);
 					binww.Write(b.e);
@@ -892,12 +892,12 @@ namespace dortavel.geodesy.fineltra
 				//save in the binaryfile the transformed coordinates of the triangle vertices
 				foreach(string line in acceptedGridLines)
 				{
-					t2 = line.Substring(7, 14);
-					t3 = line.Substring(22, 14);
-					temp = line.Substring(37, 14);
-					a = (binPoint) outpointshash[t2];
-					b = (binPoint) outpointshash[t3];
-					c = (binPoint) outpointshash[temp];
+					t1 = line.Substring(7, 14);
+					t2 = line.Substring(22, 14);
+					t3 = line.Substring(37, 14);
+					a = (binPoint) outpointshash[t1];
+					b = (binPoint) outpointshash[t2];
+					c = (binPoint) outpointshash[t3];
 					binww.Write(a.e);
 					binww.Write(a.n);
 					binww.Write(b.e);
@@ -1241,7 +1241,7 @@ namespace dortavel.geodesy.fineltra
 				if (m_spatialindex[xCoord,yCoord].indextriangle == null)
 					return ERRORCODE;
 
-				for (int i=0; i<((int[])m_spatialindex[xCoord,yCoord].indextriangle).Length; i++)
+				for (int i=0; i<m_spatialindex[xCoord,yCoord].indextriangle.Length; i++)
 				{
 					if (FindTriangleLV95(Y, X, m_alltriangle [m_spatialindex[xCoord,yCoord].indextriangle[i]]))
 					{
@@ -1270,7 +1270,7 @@ namespace dortavel.geodesy.fineltra
 				if (m_spatialindex[xCoord,yCoord].indextriangle == null)
 					return ERRORCODE;
 
-				for (int i=0; i<((int[])m_spatialindex[xCoord,yCoord].indextriangle).Length; i++)
+				for (int i=0; i<m_spatialindex[xCoord,yCoord].indextriangle.Length; i++)
 				{
 					if (FindTriangleLV03(Y, X, m_alltriangle [m_spatialindex[xCoord,yCoord].indextriangle[i]]))
 					{
