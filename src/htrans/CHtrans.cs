@@ -107,7 +107,7 @@ namespace dortavel.geodesy.htrans
 					// compute the height with a temperature correction
 					height = height + (sign) * (k1 - k3 - k2 * height / SCHWERE);
 					functionReturnValue = 1;
-				} catch (System.Exception excep) {
+				} catch (System.Exception) {
 					// Any exception, including an index out of range near the grid edge, becomes
 					// -1.
 					functionReturnValue = -1;
@@ -184,8 +184,7 @@ namespace dortavel.geodesy.htrans
 						}
 						installDir += "dortavel" + System.IO.Path.DirectorySeparatorChar + "GeoSoftware" + System.IO.Path.DirectorySeparatorChar + "Data" + System.IO.Path.DirectorySeparatorChar;
 					}
-					string fullFilename = null;
-					fullFilename = installDir + filename;
+					string fullFilename = installDir + filename;
 
 					file = new System.IO.FileStream(fullFilename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
 				} else {
@@ -207,8 +206,7 @@ namespace dortavel.geodesy.htrans
 							}
 							installDir += "dortavel" + System.IO.Path.DirectorySeparatorChar + "GeoSoftware" + System.IO.Path.DirectorySeparatorChar + "Data" + System.IO.Path.DirectorySeparatorChar;
 						}
-						string fullFilename = null;
-						fullFilename = installDir + filename;
+						string fullFilename = installDir + filename;
 
 						file = new System.IO.FileStream(fullFilename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
 					}
@@ -238,7 +236,7 @@ namespace dortavel.geodesy.htrans
 					}
 				}
 
-			} catch (System.IO.FileNotFoundException genExc) {
+			} catch (System.IO.FileNotFoundException) {
 				return ElementFileNotFound;
 			} catch (System.Exception genExc) {
 				System.Console.WriteLine(genExc.Message);
@@ -283,7 +281,7 @@ namespace dortavel.geodesy.htrans
 					} else {
 						return false;
 					}
-				} catch (System.Exception genExc) {
+				} catch (System.Exception) {
 					// If no result via reframe, use LV95 anyway (compatibility to old versions)
 					if (Y >= (m_Header.MINY + 2000000) & X >= (m_Header.MINX + 1000000) & Y <= (m_Header.MAXY + 2000000) & X <= (m_Header.MAXX + 1000000)) {
 						Y = Y - 2000000;
@@ -300,7 +298,7 @@ namespace dortavel.geodesy.htrans
 		public static bool CheckLV95(ref double east, ref double north)
 		{
 			if (fineltra.CFineltra.CheckBorderLV95(east, north)) {
-				int return_code = fineltra.CFineltra.ComputeFineltra(ref east, ref north, 1);
+				fineltra.CFineltra.ComputeFineltra(ref east, ref north, 1);
 				return true;
 			} else {
 				return false;

@@ -69,15 +69,15 @@ namespace dortavel.geodesy.chgeo.v04r {
             // runs along north from MAXX.
             double  Y = 0, X = 0;
             quote = 0;
-            int i, GR;
+            int sign, result;
 
             // The file name decides which grid is loaded. Once m_FileAlreadyRead is set, later
             // calls reuse the grid, whatever throughCOM is.
             if (!m_FileAlreadyRead) {
-                GR = ReadData(ref m_Geoid, "CHGEO04.grd", throughCOM);
-                if (GR == -2) // problème de lecture du fichier data
+                result = ReadData(ref m_Geoid, "CHGEO04.grd", throughCOM);
+                if (result == -2) // problème de lecture du fichier data
                     return -2;
-                if (GR == -3) // problème de lecture du fichier data
+                if (result == -3) // problème de lecture du fichier data
                     return -3;
                 m_FileAlreadyRead = true;
             }
@@ -94,11 +94,11 @@ namespace dortavel.geodesy.chgeo.v04r {
                     // With flag 1 the value is subtracted from height, any other flag adds it, and
                     // flag 2 leaves height unchanged but still returns the value in quote.
                     if (flag == 1)
-                        i = -1;
+                        sign = -1;
                     else
-                        i = 1;
+                        sign = 1;
                     if (flag != 2)
-                        height = (double)(height + i * p);
+                        height = height + sign * p;
                     return 1;
                 } catch (Exception) {
                     return -1;
@@ -109,7 +109,7 @@ namespace dortavel.geodesy.chgeo.v04r {
         }
 
         private static System.IO.Stream getEmbeddedResource(string filename) {
-            return (System.IO.Stream) dortavel.geodesy.resources.binaries.getEmbeddedResource(filename);
+            return dortavel.geodesy.resources.binaries.getEmbeddedResource(filename);
         }
 
         /// <summary>
@@ -235,8 +235,8 @@ namespace dortavel.geodesy.chgeo.v04r {
         private static void GridPos(double Y, double X, ref double Ygrd, ref double Xgrd) {
             // Node spacing is span/(count-1), because the first and last nodes sit on the min and
             // max. Example: a span of 1000 over 11 nodes gives 100 per node.
-            double dely = (double)(m_Header.MAXY - m_Header.MINY) / (double)(m_Header.DIMY - 1);
-            double delx = (double)(m_Header.MAXX - m_Header.MINX) / (double)(m_Header.DIMX - 1);
+            double dely = (m_Header.MAXY - m_Header.MINY) / (m_Header.DIMY - 1);
+            double delx = (m_Header.MAXX - m_Header.MINX) / (m_Header.DIMX - 1);
 
             Ygrd = (Y - m_Header.MINY) / dely;
             // X is measured down from MAXX, so index 0 is the northern edge.

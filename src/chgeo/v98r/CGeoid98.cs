@@ -44,15 +44,15 @@ namespace dortavel.geodesy.chgeo.v98r {
                                        int flag, out double quote) {
             double  Y = 0, X = 0;
             quote = 0;
-            int i, GR;
+            int sign, result;
 
             // The grid is loaded once into static state shared by all callers. If the load fails,
             // the flag stays false and the next call retries.
             if (!m_FileAlreadyRead) {
-                GR = ReadData(ref m_Geoid, "CHGEO98.grd");
-                if (GR == -2) // problème de lecture du fichier data
+                result = ReadData(ref m_Geoid, "CHGEO98.grd");
+                if (result == -2) // problème de lecture du fichier data
                     return -2;
-                if (GR == -3) // problème de lecture du fichier data
+                if (result == -3) // problème de lecture du fichier data
                     return -3;
                 m_FileAlreadyRead = true;
             }
@@ -66,14 +66,13 @@ namespace dortavel.geodesy.chgeo.v98r {
                 // With flag 1 the value is subtracted from height and any other flag adds it. With
                 // flag 2 height is not changed, but quote still holds the value.
                 if (flag == 1)
-                    i = -1;
+                    sign = -1;
                 else
-                    i = 1;
+                    sign = 1;
                 if (flag != 2)
-                    height = (double)(height + i * p);
+                    height = height + sign * p;
                 return 1; 
             } else {
-                height = height;
                 return -1;
             }
         }
@@ -89,7 +88,7 @@ namespace dortavel.geodesy.chgeo.v98r {
         }
 
         private static System.IO.Stream getEmbeddedResource(string filename) {
-            return (System.IO.Stream) dortavel.geodesy.resources.binaries.getEmbeddedResource(filename);
+            return dortavel.geodesy.resources.binaries.getEmbeddedResource(filename);
         }
 
         private static int ReadData(ref float[,] data, string filename) {
@@ -187,8 +186,8 @@ namespace dortavel.geodesy.chgeo.v98r {
         /// span/(count-1).
         /// </summary>
         private static void GridPos(double Y, double X, ref double Ygrd, ref double Xgrd) {
-            double dely = (double)(m_Header.MAXY - m_Header.MINY) / (double)(m_Header.DIMY - 1);
-            double delx = (double)(m_Header.MAXX - m_Header.MINX) / (double)(m_Header.DIMX - 1);
+            double dely = (m_Header.MAXY - m_Header.MINY) / (m_Header.DIMY - 1);
+            double delx = (m_Header.MAXX - m_Header.MINX) / (m_Header.DIMX - 1);
 
             Ygrd = (Y - m_Header.MINY) / dely;
             Xgrd = (m_Header.MAXX - X) / delx;
