@@ -695,8 +695,8 @@ namespace dortavel.geodesy.fineltra
 
 			// Header padded to 80 bytes so the reader can take fixed 80-character blocks.
 			string temp = "COMPILED FILE" + new string(' ', 67);
-			UTF8Encoding ta = new UTF8Encoding();
-			enc = ta.GetBytes(temp);
+			UTF8Encoding encoding = new UTF8Encoding();
+			enc = encoding.GetBytes(temp);
 			binww.Write(enc);	
     		
 			//copy first 3 lines
@@ -760,13 +760,13 @@ namespace dortavel.geodesy.fineltra
 				t3 = line.Substring(37, 14);
 				string start = line.Substring(52, 4).Trim();
 				string end = line.Substring(57, 4).Trim();
-				enc = ta.GetBytes(tin);
+				enc = encoding.GetBytes(tin);
 				binww.Write(enc);
-				enc = ta.GetBytes(t1);
+				enc = encoding.GetBytes(t1);
 				binww.Write(enc);
-				enc = ta.GetBytes(t2);
+				enc = encoding.GetBytes(t2);
 				binww.Write(enc);
-				enc = ta.GetBytes(t3);
+				enc = encoding.GetBytes(t3);
 				binww.Write(enc);
 				if (start != "")
 					binww.Write(Convert.ToInt32(start));
@@ -1231,21 +1231,21 @@ namespace dortavel.geodesy.fineltra
 		{
 			// Floor gives the cell index. A point at exactly the maximum extent gets index DIMX or
 			// DIMY, which is out of range; the catch below turns that into ERRORCODE.
-			int yCoord = (int) Math.Floor(gridy);
-			int xCoord = (int) Math.Floor(gridx);
+			int indexY = (int) Math.Floor(gridy);
+			int indexX = (int) Math.Floor(gridx);
 			
 			// Any index error or missing index array is reported as not found, so the caller falls
 			// back to the outside-territory offset.
 			try
 			{
-				if (m_spatialindex[xCoord,yCoord].indextriangle == null)
+				if (m_spatialindex[indexX,indexY].indextriangle == null)
 					return ERRORCODE;
 
-				for (int i=0; i<m_spatialindex[xCoord,yCoord].indextriangle.Length; i++)
+				for (int i=0; i<m_spatialindex[indexX,indexY].indextriangle.Length; i++)
 				{
-					if (FindTriangleLV95(Y, X, m_alltriangle [m_spatialindex[xCoord,yCoord].indextriangle[i]]))
+					if (FindTriangleLV95(Y, X, m_alltriangle [m_spatialindex[indexX,indexY].indextriangle[i]]))
 					{
-                        return m_spatialindex[xCoord,yCoord].indextriangle[i]; //triangleindex
+                        return m_spatialindex[indexX,indexY].indextriangle[i]; //triangleindex
 					}
 				}
 				//not found triangle
@@ -1262,19 +1262,19 @@ namespace dortavel.geodesy.fineltra
 		{
 			// Same cell lookup as for the new frame, but the cell position comes from old-frame
 			// extents.
-			int yCoord = (int) Math.Floor(gridy);
-			int xCoord = (int) Math.Floor(gridx);
+			int indexY = (int) Math.Floor(gridy);
+			int indexX = (int) Math.Floor(gridx);
 			
 			try
 			{
-				if (m_spatialindex[xCoord,yCoord].indextriangle == null)
+				if (m_spatialindex[indexX,indexY].indextriangle == null)
 					return ERRORCODE;
 
-				for (int i=0; i<m_spatialindex[xCoord,yCoord].indextriangle.Length; i++)
+				for (int i=0; i<m_spatialindex[indexX,indexY].indextriangle.Length; i++)
 				{
-					if (FindTriangleLV03(Y, X, m_alltriangle [m_spatialindex[xCoord,yCoord].indextriangle[i]]))
+					if (FindTriangleLV03(Y, X, m_alltriangle [m_spatialindex[indexX,indexY].indextriangle[i]]))
 					{
-                        return m_spatialindex[xCoord,yCoord].indextriangle[i]; //triangleindex
+                        return m_spatialindex[indexX,indexY].indextriangle[i]; //triangleindex
 					}
 				}
 				//not found triangle
